@@ -1,5 +1,4 @@
 using OppressorMk2.Assets;
-using OppressorMk2.Gameplay;
 using RoR2;
 using System;
 using UnityEngine;
