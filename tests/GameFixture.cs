@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using OppressorExample;
 using Xunit;
 
@@ -12,6 +14,9 @@ namespace OppressorTests
     {
         public GameFixture()
         {
+            // A fresh config folder, so choices saved by an earlier run do not leak into this one.
+            var configDir = Path.Combine(Path.GetTempPath(), "oppressor-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("OPPRESSOR_CONFIG_DIR", configDir);
             GameHost.Boot();
         }
     }
