@@ -288,7 +288,18 @@ namespace OppressorExample
             var livery = OppressorLiveries.Get(rig.ActiveLiveryIndex);
             var primary = rig.BikePartRenderers?.FirstOrDefault(r => r && r.name.Contains("primary"));
             string colour = primary && primary.sharedMaterial ? C(primary.sharedMaterial.color) : "none";
-            return $"rider: {profile.DisplayName} (skin {rig.ActiveSkinIndex}, scale {F(profile.ModelScale)}) livery {livery.DisplayName} (index {rig.ActiveLiveryIndex}) primary colour {colour}";
+            return $"rider: {profile.DisplayName} (skin {rig.ActiveSkinIndex}) livery {livery.DisplayName} (index {rig.ActiveLiveryIndex}) primary colour {colour} {MountedLine(rig)}";
+        }
+
+        /// <summary>The rider model on the seat: its scale, and which of its renderers are shown (with material) or hidden.</summary>
+        private static string MountedLine(OppressorRiderRig rig)
+        {
+            var rider = Field<GameObject>(rig, "_riderInstance");
+            if (!rider) return "mounted none";
+            var renderers = rider.GetComponentsInChildren<Renderer>(true);
+            var shown = renderers.Where(r => r.enabled).Select(r => $"{r.name} ({(r.sharedMaterial ? r.sharedMaterial.name : "none")})");
+            var hidden = renderers.Where(r => !r.enabled).Select(r => r.name);
+            return $"mounted {rider.name} scale {F(rider.transform.localScale.x)} shown {string.Join(", ", shown)} hidden {string.Join(", ", hidden)}";
         }
 
         private static string HudLines()
