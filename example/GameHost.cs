@@ -90,6 +90,9 @@ namespace OppressorExample
             if (LobbyDisplay) Object.Destroy(LobbyDisplay);
             LobbyDisplay = Object.Instantiate(OppressorSurvivor.OppressorSurvivorDef.displayPrefab);
             LobbyDisplay.transform.position = new Vector3(0f, 0f, -500f);
+            // The display starts (and fills untouched loadout slots from the saved choices) before
+            // the lobby applies the loadout's skin to it.
+            HostLoop.Step();
             var skins = LobbyDisplay.GetComponentInChildren<ModelSkinController>(true);
             if (skins) skins.ApplySkin((int)LoadoutManager.GetSkinIndex(SurvivorIndex));
             Wait(0.1f);

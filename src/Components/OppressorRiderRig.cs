@@ -365,9 +365,8 @@ namespace OppressorMk2.Components
             _activeProfile = OppressorRiderRoster.Get(skinIndex);
 
             // Choices are saved only from the lobby or the locally controlled bike, and only when
-            // they changed, so other players' bikes never overwrite the local config. The lobby
-            // saves only once the session sync has read the saved choices.
-            if ((IsLobbyDisplay && OppressorPlugin.HasSyncedProfileThisSession) || (OwnerBody && OwnerBody.hasEffectiveAuthority))
+            // they changed, so other players' bikes never overwrite the local config.
+            if (IsLobbyDisplay || (OwnerBody && OwnerBody.hasEffectiveAuthority))
             {
                 if (OppressorPlugin.LastRiderSkin != null && OppressorPlugin.LastRiderSkin.Value != skinIndex)
                     OppressorPlugin.LastRiderSkin.Value = skinIndex;
