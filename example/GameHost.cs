@@ -259,9 +259,7 @@ namespace OppressorExample
                 if (rig) sb.AppendLine(RiderLine(rig));
                 foreach (var source in Player.GetComponentsInChildren<AudioSource>(true))
                     sb.AppendLine($"audio: {(source.clip ? source.clip.name : "none")} playing {source.isPlaying} volume {F(source.volume)} pitch {F(source.pitch)}");
-                var pivot = body.GetComponent<CameraTargetParams>().cameraPivotTransform;
-                if (!body.healthComponent.alive)
-                    sb.AppendLine($"death: camera pivot {(pivot ? pivot.name : "none")} wreckage {Object.FindObjectsOfType<Transform>().Count(t => t.name.Contains("Wreck") && !t.parent)}");
+                if (!body.healthComponent.alive) sb.Append(DeathLines(body, rig));
             }
             foreach (var enemy in Enemies.Where(e => e))
             {
@@ -277,8 +275,43 @@ namespace OppressorExample
                 var rig = LobbyDisplay.GetComponentInChildren<OppressorRiderRig>(true);
                 sb.AppendLine("lobby " + (rig ? RiderLine(rig) : "no rider rig") + $" audio sources {LobbyDisplay.GetComponentsInChildren<AudioSource>(true).Length}");
             }
+            sb.AppendLine("effects: " + EffectsLine());
             sb.AppendLine("sounds: " + string.Join(", ", Util.SoundLog));
             Util.SoundLog.Clear();
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// The loose objects the plugin and the effect spawner left in the world (named "Oppressor..." or
+        /// cloned), by name and count, so one-shot effects can be seen to go.
+        /// </summary>
+        private static string EffectsLine()
+        {
+            var names = Object.FindObjectsOfType<Transform>()
+                .Where(t => !t.parent && t.gameObject != Player && t.gameObject != LobbyDisplay && !Enemies.Contains(t.gameObject)
+                    && (t.name.StartsWith("Oppressor") || t.name.EndsWith("(Clone)")))
+                .GroupBy(t => t.name).Select(g => g.Count() > 1 ? $"{g.Key} x{g.Count()}" : g.Key).ToList();
+            return names.Count > 0 ? string.Join(", ", names) : "none";
+        }
+
+        /// <summary>The death: camera pivot and the ragdoll it sits on, and each wreckage with its parts and velocity.</summary>
+        private static string DeathLines(CharacterBody body, OppressorRiderRig rig)
+        {
+            var camera = body.GetComponent<CameraTargetParams>();
+            var pivot = camera.cameraPivotTransform;
+            var root = pivot;
+            while (root && root.parent) root = root.parent;
+            string on = root ? $" on {root.name} (detached {root != Player.transform}, ragdoll bodies {root.GetComponentsInChildren<Rigidbody>(true).Length})" : "";
+            var sb = new StringBuilder($"death: camera pivot {(pivot ? pivot.name : "none")}{on} raycast to pivot {!camera.dontRaycastToPivot}\n");
+            int bikeParts = rig && rig.BikePartRenderers != null ? rig.BikePartRenderers.Length : 0;
+            var wrecks = Object.FindObjectsOfType<Transform>().Where(t => !t.parent && t.name.Contains("Wreck")).ToList();
+            if (wrecks.Count == 0) sb.AppendLine("wreckage: none");
+            foreach (var wreck in wrecks)
+            {
+                var rb = wreck.GetComponent<Rigidbody>();
+                int parts = wreck.GetComponentsInChildren<MeshFilter>(true).Length;
+                sb.AppendLine($"wreckage: {wreck.name} parts {parts} (bike part renderers {bikeParts}) velocity {(rb ? V(rb.velocity) : "none")}");
+            }
             return sb.ToString();
         }
 
