@@ -29,8 +29,10 @@ namespace OppressorExample
         public static GameObject LobbyDisplay { get; private set; }
         public static readonly List<GameObject> Enemies = new List<GameObject>();
         public static readonly List<GameObject> Projectiles = new List<GameObject>();
+        private static readonly List<GameObject> _walls = new List<GameObject>();
         private static MapZone _mapZone;
         private static Camera _camera;
+        private static Vector3? _cameraPin;
 
         /// <summary>
         /// Loads the plugin DLL beside this program, calls its Awake through AddComponent, runs the
@@ -156,6 +158,7 @@ namespace OppressorExample
             var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
             go.transform.position = centre;
             go.AddComponent<BoxCollider>().size = size;
+            _walls.Add(go);
             return go;
         }
 
@@ -190,7 +193,23 @@ namespace OppressorExample
             }
         }
 
-        /// <summary>Runs the game that long, keeping the camera behind the player.</summary>
+        /// <summary>Holds the camera at a point (still looking along the aim); null follows the player again.</summary>
+        public static void PinCamera(Vector3? position) => _cameraPin = position;
+
+        /// <summary>Destroys the player, enemies, projectiles and walls the host made and clears the sound log.</summary>
+        public static void ClearWorld()
+        {
+            if (Player) Object.Destroy(Player);
+            Player = null;
+            foreach (var go in Enemies.Concat(Projectiles).Concat(_walls).Where(g => g)) Object.Destroy(go);
+            Enemies.Clear();
+            Projectiles.Clear();
+            _walls.Clear();
+            HostLoop.Step();
+            Util.SoundLog.Clear();
+        }
+
+        /// <summary>Runs the game that long, keeping the camera behind the player unless pinned.</summary>
         public static void Wait(float seconds)
         {
             int frames = Math.Max(1, Mathf.RoundToInt(seconds / Time.fixedDeltaTime));
@@ -199,7 +218,7 @@ namespace OppressorExample
                 if (Player && _camera)
                 {
                     var aim = PlayerBody.inputBank.aimDirection;
-                    _camera.transform.position = Player.transform.position - (aim * 6f) + (Vector3.up * 2f);
+                    _camera.transform.position = _cameraPin ?? Player.transform.position - (aim * 6f) + (Vector3.up * 2f);
                     _camera.transform.rotation = Quaternion.LookRotation(aim);
                 }
                 HostLoop.Step();

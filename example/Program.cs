@@ -114,6 +114,18 @@ namespace OppressorExample
                     NeedPlayer();
                     Console.WriteLine(GameHost.Kill() ? "killed the player's body" : "the body is already dead");
                     break;
+                case "camera":
+                    GameHost.PinCamera(args.Length == 1 && args[0] == "follow" ? (Vector3?)null : V(args, 0));
+                    Console.WriteLine(args.Length == 1 ? "camera follows the player" : "camera pinned");
+                    break;
+                case "watch":
+                    NeedPlayer();
+                    var watched = args.Length == 1 && args[0] == "player" ? GameHost.Player
+                        : GameHost.Enemies.FirstOrDefault(e => e && args.Length == 1 && e.name == args[0]);
+                    if (!watched) throw new ArgumentException("usage: watch player|EnemyN");
+                    GameHost.Hud.targetBodyObject = watched;
+                    Console.WriteLine("the HUD watches " + watched.name);
+                    break;
                 case "status":
                     Console.Write(GameHost.Status());
                     break;
