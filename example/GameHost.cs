@@ -29,8 +29,10 @@ namespace OppressorExample
         public static GameObject LobbyDisplay { get; private set; }
         public static readonly List<GameObject> Enemies = new List<GameObject>();
         public static readonly List<GameObject> Projectiles = new List<GameObject>();
+        public static readonly List<GameObject> Walls = new List<GameObject>();
         private static MapZone _mapZone;
         private static Camera _camera;
+        private static readonly HashSet<string> _unseenPresses = new HashSet<string>();
 
         /// <summary>
         /// Loads the plugin DLL beside this program, calls its Awake through AddComponent, runs the
@@ -116,6 +118,7 @@ namespace OppressorExample
                 Hud.cameraRigController = _camera.GetComponent<CameraRigController>();
             }
             Hud.targetBodyObject = Player;
+            _unseenPresses.Clear();
             HostLoop.Step();
             return Player;
         }
@@ -156,7 +159,22 @@ namespace OppressorExample
             var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
             go.transform.position = centre;
             go.AddComponent<BoxCollider>().size = size;
+            Walls.Add(go);
             return go;
+        }
+
+        /// <summary>A fresh world for the next test: destroys the player, enemies, projectiles and walls, clears the sound log.</summary>
+        public static void ClearWorld()
+        {
+            if (Player) Object.Destroy(Player);
+            Player = null;
+            foreach (var go in Enemies.Concat(Projectiles).Concat(Walls).Where(g => g))
+                Object.Destroy(go);
+            Enemies.Clear();
+            Projectiles.Clear();
+            Walls.Clear();
+            HostLoop.Step();
+            Util.SoundLog.Clear();
         }
 
         public static CharacterBody PlayerBody => Player ? Player.GetComponent<CharacterBody>() : null;
@@ -177,6 +195,8 @@ namespace OppressorExample
         /// <summary>Holds or lets go of a button: primary secondary utility special sprint jump.</summary>
         public static void SetButton(string button, bool down)
         {
+            // A press let go before any frame ran (a typed tap) is held for one frame so the game sees it.
+            if (!down && _unseenPresses.Contains(button)) Wait(Time.fixedDeltaTime);
             var bank = PlayerBody.inputBank;
             switch (button)
             {
@@ -188,6 +208,7 @@ namespace OppressorExample
                 case "jump": bank.jump.down = down; break;
                 default: throw new ArgumentException("unknown button " + button);
             }
+            if (down) _unseenPresses.Add(button);
         }
 
         /// <summary>Runs the game that long, keeping the camera behind the player.</summary>
@@ -204,6 +225,7 @@ namespace OppressorExample
                 }
                 HostLoop.Step();
             }
+            _unseenPresses.Clear();
         }
 
         /// <summary>The map's out-of-bounds teleport of the player.</summary>

@@ -441,8 +441,10 @@ namespace RoR2
             else
             {
                 float snap = wasGrounded && !ungrounded ? 0.3f : Skin;
-                Vector3 probe = new Vector3(pos.x, footY + step, pos.z);
-                if (Physics.Raycast(probe, Vector3.down, out RaycastHit ground, step - dy + snap, world, QueryTriggerInteraction.Ignore)
+                // Probing from the capsule's top lifts a body placed with its feet sunk in the floor out of it.
+                float lift = Mathf.Max(step, height - Skin);
+                Vector3 probe = new Vector3(pos.x, footY + lift, pos.z);
+                if (Physics.Raycast(probe, Vector3.down, out RaycastHit ground, lift - dy + snap, world, QueryTriggerInteraction.Ignore)
                     && (!ungrounded || ground.point.y > footY + dy))
                 {
                     pos.y = ground.point.y - footOffset;
