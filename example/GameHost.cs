@@ -29,10 +29,11 @@ namespace OppressorExample
         public static GameObject LobbyDisplay { get; private set; }
         public static readonly List<GameObject> Enemies = new List<GameObject>();
         public static readonly List<GameObject> Projectiles = new List<GameObject>();
-        private static readonly List<GameObject> _walls = new List<GameObject>();
+        public static readonly List<GameObject> Walls = new List<GameObject>();
         private static MapZone _mapZone;
         private static Camera _camera;
         private static Vector3? _cameraPin;
+        private static readonly HashSet<string> _unseenPresses = new HashSet<string>();
 
         /// <summary>
         /// Loads the plugin DLL beside this program, calls its Awake through AddComponent, runs the
@@ -121,6 +122,7 @@ namespace OppressorExample
                 Hud.cameraRigController = _camera.GetComponent<CameraRigController>();
             }
             Hud.targetBodyObject = Player;
+            _unseenPresses.Clear();
             HostLoop.Step();
             return Player;
         }
@@ -161,8 +163,22 @@ namespace OppressorExample
             var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
             go.transform.position = centre;
             go.AddComponent<BoxCollider>().size = size;
-            _walls.Add(go);
+            Walls.Add(go);
             return go;
+        }
+
+        /// <summary>A fresh world for the next test: destroys the player, enemies, projectiles and walls, clears the sound log.</summary>
+        public static void ClearWorld()
+        {
+            if (Player) Object.Destroy(Player);
+            Player = null;
+            foreach (var go in Enemies.Concat(Projectiles).Concat(Walls).Where(g => g))
+                Object.Destroy(go);
+            Enemies.Clear();
+            Projectiles.Clear();
+            Walls.Clear();
+            HostLoop.Step();
+            Util.SoundLog.Clear();
         }
 
         public static CharacterBody PlayerBody => Player ? Player.GetComponent<CharacterBody>() : null;
@@ -183,6 +199,8 @@ namespace OppressorExample
         /// <summary>Holds or lets go of a button: primary secondary utility special sprint jump.</summary>
         public static void SetButton(string button, bool down)
         {
+            // A press let go before any frame ran (a typed tap) is held for one frame so the game sees it.
+            if (!down && _unseenPresses.Contains(button)) Wait(Time.fixedDeltaTime);
             var bank = PlayerBody.inputBank;
             switch (button)
             {
@@ -194,23 +212,11 @@ namespace OppressorExample
                 case "jump": bank.jump.down = down; break;
                 default: throw new ArgumentException("unknown button " + button);
             }
+            if (down) _unseenPresses.Add(button);
         }
 
         /// <summary>Holds the camera at a point (still looking along the aim); null follows the player again.</summary>
         public static void PinCamera(Vector3? position) => _cameraPin = position;
-
-        /// <summary>Destroys the player, enemies, projectiles and walls the host made and clears the sound log.</summary>
-        public static void ClearWorld()
-        {
-            if (Player) Object.Destroy(Player);
-            Player = null;
-            foreach (var go in Enemies.Concat(Projectiles).Concat(_walls).Where(g => g)) Object.Destroy(go);
-            Enemies.Clear();
-            Projectiles.Clear();
-            _walls.Clear();
-            HostLoop.Step();
-            Util.SoundLog.Clear();
-        }
 
         /// <summary>Runs the game that long, keeping the camera behind the player unless pinned.</summary>
         public static void Wait(float seconds)
@@ -226,6 +232,7 @@ namespace OppressorExample
                 }
                 HostLoop.Step();
             }
+            _unseenPresses.Clear();
         }
 
         /// <summary>The map's out-of-bounds teleport of the player.</summary>
