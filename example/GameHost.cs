@@ -29,6 +29,7 @@ namespace OppressorExample
         public static GameObject LobbyDisplay { get; private set; }
         public static readonly List<GameObject> Enemies = new List<GameObject>();
         public static readonly List<GameObject> Projectiles = new List<GameObject>();
+        public static readonly List<GameObject> Walls = new List<GameObject>();
         private static MapZone _mapZone;
         private static Camera _camera;
 
@@ -156,7 +157,22 @@ namespace OppressorExample
             var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
             go.transform.position = centre;
             go.AddComponent<BoxCollider>().size = size;
+            Walls.Add(go);
             return go;
+        }
+
+        /// <summary>A fresh world for the next test: destroys the player, enemies, projectiles and walls made
+        /// here, and clears the sound log.</summary>
+        public static void ClearWorld()
+        {
+            if (Player) Object.Destroy(Player);
+            foreach (var go in Enemies.Concat(Projectiles).Concat(Walls))
+                if (go) Object.Destroy(go);
+            Enemies.Clear();
+            Projectiles.Clear();
+            Walls.Clear();
+            HostLoop.Step();
+            Util.SoundLog.Clear();
         }
 
         public static CharacterBody PlayerBody => Player ? Player.GetComponent<CharacterBody>() : null;
@@ -251,6 +267,8 @@ namespace OppressorExample
                 sb.AppendLine($"lock: target {(tracker.CurrentTarget ? tracker.CurrentTarget.healthComponent.gameObject.name : "none")} progress {F(tracker.LockProgress)}");
                 var bombs = Player.GetComponent<StickyBombController>();
                 sb.AppendLine($"sticky bombs: {bombs.ActiveBrickCount}/{bombs.MaxActiveBricks}");
+                foreach (var brick in StickyBombController.GlobalActiveBricks.Where(b => b && b.Owner == Player))
+                    sb.AppendLine($"brick: at {V(brick.transform.position)} {(Field<bool>(brick, "_stuck") ? "stuck on " + RootName(Field<Transform>(brick, "_stuckParent")) : "flying")}");
                 foreach (var beacon in Object.FindObjectsOfType<OrbitalTrackerBeacon>())
                     sb.AppendLine($"beacon: at {V(beacon.transform.position)} stuck {beacon.IsStuck} remaining {F(beacon.RemainingSeconds)}s");
                 foreach (var missile in Object.FindObjectsOfType<OppressorMissileProjectile>())
@@ -280,6 +298,14 @@ namespace OppressorExample
             sb.AppendLine("sounds: " + string.Join(", ", Util.SoundLog));
             Util.SoundLog.Clear();
             return sb.ToString();
+        }
+
+        /// <summary>The name of the top object above t (the enemy a brick sticks to, or the floor).</summary>
+        private static string RootName(Transform t)
+        {
+            if (!t) return "nothing";
+            while (t.parent) t = t.parent;
+            return t.name;
         }
 
         private static string RiderLine(OppressorRiderRig rig)
