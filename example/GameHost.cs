@@ -280,6 +280,8 @@ namespace OppressorExample
                 sb.AppendLine($"lock: target {(tracker.CurrentTarget ? tracker.CurrentTarget.healthComponent.gameObject.name : "none")} progress {F(tracker.LockProgress)}");
                 var bombs = Player.GetComponent<StickyBombController>();
                 sb.AppendLine($"sticky bombs: {bombs.ActiveBrickCount}/{bombs.MaxActiveBricks}");
+                foreach (var brick in StickyBombController.GlobalActiveBricks.Where(b => b && b.Owner == Player))
+                    sb.AppendLine($"brick: at {V(brick.transform.position)} {(Field<bool>(brick, "_stuck") ? "stuck on " + RootName(Field<Transform>(brick, "_stuckParent")) : "flying")}");
                 foreach (var beacon in Object.FindObjectsOfType<OrbitalTrackerBeacon>())
                     sb.AppendLine($"beacon: at {V(beacon.transform.position)} stuck {beacon.IsStuck} remaining {F(beacon.RemainingSeconds)}s");
                 foreach (var missile in Object.FindObjectsOfType<OppressorMissileProjectile>())
@@ -342,6 +344,14 @@ namespace OppressorExample
                 sb.AppendLine($"wreckage: {wreck.name} parts {parts} (bike part renderers {bikeParts}) velocity {(rb ? V(rb.velocity) : "none")}");
             }
             return sb.ToString();
+        }
+
+        /// <summary>The name of the top object above t (the enemy a brick sticks to, or the floor).</summary>
+        private static string RootName(Transform t)
+        {
+            if (!t) return "nothing";
+            while (t.parent) t = t.parent;
+            return t.name;
         }
 
         private static string RiderLine(OppressorRiderRig rig)
