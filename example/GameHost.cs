@@ -29,6 +29,7 @@ namespace OppressorExample
         public static GameObject LobbyDisplay { get; private set; }
         public static readonly List<GameObject> Enemies = new List<GameObject>();
         public static readonly List<GameObject> Projectiles = new List<GameObject>();
+        public static readonly List<GameObject> Walls = new List<GameObject>();
         private static MapZone _mapZone;
         private static Camera _camera;
 
@@ -156,7 +157,21 @@ namespace OppressorExample
             var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
             go.transform.position = centre;
             go.AddComponent<BoxCollider>().size = size;
+            Walls.Add(go);
             return go;
+        }
+
+        /// <summary>A fresh world for the next test: destroys the player, enemies, projectiles and walls made here, clears the sound log.</summary>
+        public static void ClearWorld()
+        {
+            if (Player) Object.Destroy(Player);
+            Player = null;
+            foreach (var go in Enemies.Concat(Projectiles).Concat(Walls).Where(g => g)) Object.Destroy(go);
+            Enemies.Clear();
+            Projectiles.Clear();
+            Walls.Clear();
+            HostLoop.Step();
+            Util.SoundLog.Clear();
         }
 
         public static CharacterBody PlayerBody => Player ? Player.GetComponent<CharacterBody>() : null;

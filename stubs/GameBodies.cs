@@ -164,6 +164,12 @@ namespace RoR2
                 spreadBloom = Mathf.Clamp01(value);
             }
         }
+
+        /// <summary>The crosshair bloom eases back to none over spreadBloomDecayTime once firing stops.</summary>
+        private void FixedUpdate()
+        {
+            spreadBloom = Mathf.Max(0f, spreadBloom - Time.fixedDeltaTime / Mathf.Max(0.01f, spreadBloomDecayTime));
+        }
     }
 
     [Flags]
