@@ -161,12 +161,13 @@ namespace OppressorExample
             return go;
         }
 
-        /// <summary>A fresh world for the next test: destroys the player, enemies, projectiles and walls made here, clears the sound log.</summary>
+        /// <summary>A fresh world for the next test: destroys the player and its missiles, the enemies, projectiles and walls made here, clears the sound log.</summary>
         public static void ClearWorld()
         {
             if (Player) Object.Destroy(Player);
             Player = null;
             foreach (var go in Enemies.Concat(Projectiles).Concat(Walls).Where(g => g)) Object.Destroy(go);
+            foreach (var missile in Object.FindObjectsOfType<OppressorMissileProjectile>()) Object.Destroy(missile.gameObject);
             Enemies.Clear();
             Projectiles.Clear();
             Walls.Clear();

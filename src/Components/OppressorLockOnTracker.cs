@@ -148,6 +148,9 @@ namespace OppressorMk2.Components
             // Results are sorted by angle, so the first is the most centered. It is null when
             // nothing qualifies.
             HurtBox next = _search.GetResults().FirstOrDefault();
+            // A live lock that only left the acquisition cone is kept; Update drops it past the wider limits.
+            if (next == null && CurrentTarget && CurrentTarget.healthComponent && CurrentTarget.healthComponent.alive)
+                return;
             if (next != CurrentTarget)
             {
                 // The current lock is kept while it stays inside 19.8° (22 × 0.9), unless the new
@@ -161,8 +164,8 @@ namespace OppressorMk2.Components
                         return;
                 }
 
-                // A switch, including to null when the search finds nothing, restarts progress and
-                // both tones.
+                // A switch, including to null when the search finds nothing and no live lock is held,
+                // restarts progress and both tones.
                 CurrentTarget = next;
                 LockProgress = 0f;
                 _playedAcquiringTone = false;
