@@ -21,8 +21,6 @@ namespace RoR2
     {
         private static readonly List<GameObject> _bodyPrefabs = new List<GameObject>();
 
-        public static int bodyCount => _bodyPrefabs.Count;
-
         public static IEnumerator Init()
         {
             return On.RoR2.BodyCatalog.InvokeInit(InitOriginal);
@@ -356,15 +354,11 @@ namespace RoR2
         [Serializable]
         public struct ProjectileGhostReplacement
         {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
         }
 
         [Serializable]
         public struct MinionSkinReplacement
         {
-            public GameObject minionBodyPrefab;
-            public SkinDef minionSkin;
         }
     }
 }

@@ -1172,9 +1172,6 @@ namespace RoR2
         }
 
         public string GetString() => _value;
-
-        /// <summary>Host-facing.</summary>
-        public void SetString(string value) => _value = value;
     }
 
     /// <summary>The game console's variables; only the volume ones exist.</summary>

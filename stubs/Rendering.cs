@@ -243,8 +243,6 @@ namespace UnityEngine
             _submeshes[submesh] = Copy(triangles);
         }
 
-        public int[] GetTriangles(int submesh) => Copy(_submeshes[submesh]);
-
         /// <summary>Area-weighted face normals summed per vertex.</summary>
         public void RecalculateNormals()
         {
@@ -351,7 +349,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public sealed class TrailRenderer : Renderer
@@ -406,8 +403,6 @@ namespace UnityEngine
 
         public bool isPlaying => _playing;
         public bool isEmitting => _playing && _emitting;
-        /// <summary>Particles emitted and not cleared (host-facing; nothing expires).</summary>
-        public int particleCount => _particleCount;
 
         public void Emit(int count)
         {
