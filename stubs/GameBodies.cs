@@ -247,7 +247,7 @@ namespace RoR2
                 damage *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             }
             damage = Mathf.Max(0f, damage);
-            float next = health - damage;
+            float next = Mathf.Max(0f, health - damage);
             if ((damageInfo.damageType & DamageType.NonLethal) != 0)
             {
                 next = Mathf.Max(next, Mathf.Min(health, 1f));
