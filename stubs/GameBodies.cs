@@ -11,7 +11,7 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         /// <summary>The stand-in host is always the server.</summary>
-        public static bool active { get; set; } = true;
+        public static bool active => true;
     }
 }
 
@@ -211,7 +211,6 @@ namespace RoR2
         public bool alive => health > 0f;
         /// <summary>Host-facing: the last hit taken and the damage it dealt after armor and crit.</summary>
         public DamageInfo lastHit { get; private set; }
-        public float lastHitDamage { get; private set; }
 
         /// <summary>Starts at the body's max health, taken at Start or on first use (so the host can set stats first).</summary>
         public float health
@@ -254,7 +253,6 @@ namespace RoR2
             }
             health = next;
             lastHit = damageInfo;
-            lastHitDamage = damage;
             CharacterMotor motor = GetComponent<CharacterMotor>();
             if (motor && damageInfo.force.sqrMagnitude > 0f)
             {
@@ -716,7 +714,7 @@ namespace RoR2
         internal static void Remove<T>(T instance) => Store<T>.List.Remove(instance);
     }
 
-    /// <summary>On-hit proc hooks; the stand-in has no items that proc, so it counts the hits.</summary>
+    /// <summary>On-hit proc hooks. The stand-in has no items that proc, so a hit only runs them in order.</summary>
     public class GlobalEventManager : MonoBehaviour
     {
         private static GlobalEventManager _instance;
@@ -724,24 +722,20 @@ namespace RoR2
         public static GlobalEventManager instance =>
             _instance ? _instance : _instance = new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
 
-        /// <summary>Host-facing counters.</summary>
-        public int hitEnemyCount { get; private set; }
-        public int hitAllCount { get; private set; }
-
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
         {
-            if (damageInfo != null && victim)
-            {
-                hitEnemyCount++;
-            }
         }
 
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
         {
-            if (damageInfo != null)
-            {
-                hitAllCount++;
-            }
+        }
+
+        /// <summary>Blasts and bullets land a hit the same way: the damage, then the proc hooks.</summary>
+        internal static void Hit(HealthComponent victim, DamageInfo damageInfo)
+        {
+            victim.TakeDamage(damageInfo);
+            instance.OnHitEnemy(damageInfo, victim.gameObject);
+            instance.OnHitAll(damageInfo, victim.gameObject);
         }
     }
 
@@ -800,11 +794,6 @@ namespace RoR2
             SweetSpot
         }
 
-        public struct Result
-        {
-            public int hitCount;
-        }
-
         public GameObject attacker;
         public GameObject inflictor;
         public TeamIndex teamIndex;
@@ -819,9 +808,8 @@ namespace RoR2
         public DamageType damageType;
         public DamageColorIndex damageColorIndex;
 
-        public Result Fire()
+        public void Fire()
         {
-            var result = new Result();
             var seen = new HashSet<HealthComponent>();
             foreach (Collider col in Physics.OverlapSphere(position, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
             {
@@ -850,12 +838,8 @@ namespace RoR2
                     damageType = damageType,
                     damageColorIndex = damageColorIndex
                 };
-                victim.TakeDamage(damageInfo);
-                GlobalEventManager.instance.OnHitEnemy(damageInfo, victim.gameObject);
-                GlobalEventManager.instance.OnHitAll(damageInfo, victim.gameObject);
-                result.hitCount++;
+                GlobalEventManager.Hit(victim, damageInfo);
             }
-            return result;
         }
 
         private float Falloff(float distance)
@@ -1038,9 +1022,7 @@ namespace RoR2
                 damageType = damageType,
                 damageColorIndex = damageColorIndex
             };
-            victim.TakeDamage(damageInfo);
-            GlobalEventManager.instance.OnHitEnemy(damageInfo, victim.gameObject);
-            GlobalEventManager.instance.OnHitAll(damageInfo, victim.gameObject);
+            GlobalEventManager.Hit(victim, damageInfo);
         }
     }
 
