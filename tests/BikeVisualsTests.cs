@@ -31,20 +31,5 @@ namespace OppressorTests
             Assert.True(jet.isPlaying);
             Assert.True(jet.volume > hover.volume, $"jet {jet.volume} louder than hover {hover.volume}");
         }
-
-        [Fact]
-        public void ExplodedBikeStopsItsLoopsForGood()
-        {
-            var player = GameHost.SpawnPlayer(new Vector3(0f, 1f, 0f));
-            GameHost.Wait(1f);
-            var visuals = player.GetComponentInChildren<OppressorBikeVisuals>(true);
-            visuals.OnBikeExploded();
-            GameHost.Wait(0.5f);
-            foreach (var source in player.GetComponentsInChildren<AudioSource>(true))
-            {
-                Assert.False(source.isPlaying);
-                Assert.Equal(0f, source.volume);
-            }
-        }
     }
 }

@@ -31,6 +31,13 @@ namespace OppressorTests
             Assert.False(player.GetComponent<OppressorFlightController>().enabled);
             Assert.Contains("Play_Oppressor_c4_explode", Util.SoundLog);
             Assert.Contains("Play_Oppressor_crash_metal", Util.SoundLog);
+            var loops = player.GetComponentsInChildren<AudioSource>(true);
+            Assert.NotEmpty(loops);
+            foreach (var source in loops)
+            {
+                Assert.False(source.isPlaying);
+                Assert.Equal(0f, source.volume);
+            }
 
             var wreck = Assert.Single(Wrecks().Except(before));
             var rig = player.GetComponentInChildren<OppressorRiderRig>(true);

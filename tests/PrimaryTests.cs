@@ -35,27 +35,14 @@ namespace OppressorTests
             GameHost.Wait(1f);
             GameHost.SetButton("primary", false);
 
-            int shots = GunSounds().Length;
-            Assert.InRange(shots, 6, 8);
-            Assert.Equal(1000f - 12f * shots, health.health, 3);
-            GameHost.ClearWorld();
-        }
-
-        [Fact]
-        public void BarrelsAlternateShotByShot()
-        {
-            Spawn();
-            Util.SoundLog.Clear();
-            GameHost.SetButton("primary", true);
-            GameHost.Wait(1f);
-            GameHost.SetButton("primary", false);
-
             var sounds = GunSounds();
-            Assert.True(sounds.Length >= 6);
-            for (int i = 1; i < sounds.Length; i++)
+            int shots = sounds.Length;
+            Assert.InRange(shots, 6, 8);
+            for (int i = 1; i < shots; i++)
             {
                 Assert.NotEqual(sounds[i - 1], sounds[i]);
             }
+            Assert.Equal(1000f - 12f * shots, health.health, 3);
             GameHost.ClearWorld();
         }
 

@@ -41,7 +41,8 @@ namespace OppressorTests
         [Fact]
         public void LockedEnemyTakesTheMissileDamage()
         {
-            var enemy = SpawnWithEnemy(new Vector3(0f, 1f, 40f));
+            // Inside the lock cone but 15 degrees off the aim line, over 10 m aside: only a homing missile reaches it.
+            var enemy = SpawnWithEnemy(Quaternion.Euler(0f, 15f, 0f) * new Vector3(0f, 0f, 40f) + Vector3.up);
             Util.SoundLog.Clear();
             GameHost.Wait(0.6f);
             Assert.True(Tracker.IsLocked);

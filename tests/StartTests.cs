@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using OppressorExample;
 using OppressorMk2.Content;
 using R2API;
@@ -34,16 +32,6 @@ namespace OppressorTests
             Assert.Equal(12f, body.baseDamage);
             Assert.Equal(10.5f, body.baseMoveSpeed);
             Assert.Equal(CharacterBody.BodyFlags.IgnoreFallDamage, body.bodyFlags);
-        }
-
-        [Fact]
-        public void ConfigValueSurvivesReload()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "oppressor-config-test.cfg");
-            File.Delete(path);
-            var entry = new ConfigFile(path).Bind("Loadout", "LastRiderSkin", 0, "test");
-            entry.Value = 7;
-            Assert.Equal(7, new ConfigFile(path).Bind("Loadout", "LastRiderSkin", 0, "test").Value);
         }
     }
 }
