@@ -958,14 +958,6 @@ namespace UnityEngine
             Object.ProcessDestroys();
         }
 
-        public static void Run(float seconds)
-        {
-            for (int n = (int)Math.Round(seconds / Time.fixedDeltaTime); n > 0; n--)
-            {
-                Step();
-            }
-        }
-
         private static void Tick(MonoBehaviour[] all, EngineMessage message)
         {
             foreach (MonoBehaviour b in all)

@@ -401,18 +401,11 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
-        public bool isPlaying => _playing;
         public bool isEmitting => _playing && _emitting;
 
         public void Emit(int count)
         {
             _particleCount = Math.Min(_main.maxParticles, _particleCount + Math.Max(0, count));
-        }
-
-        public void Play()
-        {
-            _playing = true;
-            _emitting = true;
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)

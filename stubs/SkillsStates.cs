@@ -114,8 +114,6 @@ namespace EntityStates
     {
         protected float damageStat;
         protected float attackSpeedStat;
-        /// <summary>Last camera recoil asked for (pitch min/max, yaw min/max); the stand-in has no camera kick.</summary>
-        internal Vector4 lastRecoil;
 
         public override void OnEnter()
         {
@@ -137,9 +135,9 @@ namespace EntityStates
             return characterBody && characterBody.RollCrit();
         }
 
+        /// <summary>The stand-in has no camera to kick.</summary>
         protected void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax)
         {
-            lastRecoil = new Vector4(verticalMin, verticalMax, horizontalMin, horizontalMax);
         }
     }
 
