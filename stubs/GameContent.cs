@@ -217,17 +217,6 @@ namespace RoR2
             body.bodyColor = color;
             body.baseMaxHealth = 110f;
             body.levelMaxHealth = 33f;
-            body.baseRegen = 1f;
-            body.levelRegen = 0.2f;
-            body.baseDamage = 12f;
-            body.levelDamage = 2.4f;
-            body.baseAttackSpeed = 1f;
-            body.baseCrit = 1f;
-            body.baseMoveSpeed = 7f;
-            body.sprintingSpeedMultiplier = 1.45f;
-            body.baseAcceleration = 80f;
-            body.baseJumpPower = 15f;
-            body.baseJumpCount = 1;
             body.aimOriginTransform = aimOrigin;
             model.body = body;
 
