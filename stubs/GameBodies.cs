@@ -10,8 +10,8 @@ namespace UnityEngine.Networking
 {
     public static class NetworkServer
     {
-        /// <summary>The stand-in host is always the server.</summary>
-        public static bool active => true;
+        /// <summary>The stand-in host is the server; a test sets false to play a client that has authority.</summary>
+        public static bool active { get; set; } = true;
     }
 }
 
@@ -136,6 +136,7 @@ namespace RoR2
         public float moveSpeed => baseMoveSpeed * (isSprinting ? sprintingSpeedMultiplier : 1f);
 
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
+        public HurtBox mainHurtBox => GetComponentInChildren<HurtBoxGroup>(true)?.mainHurtBox;
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public Inventory inventory => GetComponent<Inventory>();
         public TeamComponent teamComponent => GetComponent<TeamComponent>();

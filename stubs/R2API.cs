@@ -1,4 +1,4 @@
-// Stand-in for the mod API library (prefabs, language, content, sound banks, skins), written from the plugin's calls;
+// Stand-in for the mod API library (prefabs, language, content, sound banks, skins, networked damage), written from the plugin's calls;
 // not the real library. Registrations are kept in readable lists for the host.
 using System;
 using System.Collections.Generic;
@@ -151,6 +151,37 @@ namespace R2API
             skin.projectileGhostReplacements = info.ProjectileGhostReplacements ?? Array.Empty<SkinDefParams.ProjectileGhostReplacement>();
             skin.minionSkinReplacements = info.MinionSkinReplacements ?? Array.Empty<SkinDefParams.MinionSkinReplacement>();
             return skin;
+        }
+    }
+}
+
+namespace R2API.Networking
+{
+    public static class NetworkingHelpers
+    {
+        /// <summary>
+        /// Lands the damage and the chosen hit events on the target's health as the server does. A client's
+        /// request travels to the server; here both run in one process, so it lands at once either way.
+        /// </summary>
+        public static void DealDamage(this DamageInfo damage, HurtBox target, bool callDamage, bool callHitEnemy, bool callHitWorld)
+        {
+            HealthComponent victim = target ? target.healthComponent : null;
+            if (!victim)
+            {
+                return;
+            }
+            if (callDamage)
+            {
+                victim.TakeDamage(damage);
+            }
+            if (callHitEnemy)
+            {
+                GlobalEventManager.instance.OnHitEnemy(damage, victim.gameObject);
+            }
+            if (callHitWorld)
+            {
+                GlobalEventManager.instance.OnHitAll(damage, victim.gameObject);
+            }
         }
     }
 }

@@ -3,6 +3,7 @@ using OppressorExample;
 using OppressorMk2.Components;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace OppressorTests
@@ -114,6 +115,39 @@ namespace OppressorTests
             Assert.Equal(afterFirst, enemy.combinedHealth);
             Assert.True(enemy.transform.position.z > 40.5f, "the rammed enemy is pushed");
             GameHost.ClearWorld();
+        }
+
+        [Fact]
+        public void RiderOnAClientWithAuthorityRamsCrashesAndSlams()
+        {
+            // Flight runs only where the body has authority; here that is a client, not the server.
+            NetworkServer.active = false;
+            try
+            {
+                Spawn();
+                var health = GameHost.PlayerBody.healthComponent;
+                var rammed = GameHost.SpawnEnemy(new Vector3(0f, 0f, 30f), 1000f).GetComponent<HealthComponent>();
+                GameHost.AddWall(new Vector3(0f, 5f, 60f), new Vector3(20f, 10f, 1f));
+                JetForward();
+                WaitUntil(() => health.combinedHealth < health.fullCombinedHealth, 8f);
+                Assert.True(rammed.combinedHealth < 1000f, "the rammed enemy takes damage");
+
+                // A jet dive with fall boots onto the floor slams the enemy beside the landing point.
+                Spawn();
+                GameHost.GiveItem("FallBoots", 1);
+                var slammed = GameHost.SpawnEnemy(new Vector3(3f, 1f, 0f), 1000f).GetComponent<HealthComponent>();
+                GameHost.SetButton("jump", true);
+                GameHost.Wait(3f);
+                GameHost.SetButton("jump", false);
+                GameHost.SetAim(new Vector3(0f, -1f, 0.05f));
+                JetForward();
+                WaitUntil(() => slammed.combinedHealth < 1000f, 4f);
+            }
+            finally
+            {
+                NetworkServer.active = true;
+                GameHost.ClearWorld();
+            }
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using UnityEngine;
 using RoR2.Stats;
 using UnityEngine.Networking;
 using KinematicCharacterController;
+using R2API.Networking;
 
 namespace OppressorMk2.Components
 {
@@ -876,11 +877,11 @@ namespace OppressorMk2.Components
                                     inflictor = base.gameObject,
                                     procCoefficient = 0f
                                 };
-                                // Only the server applies damage. On a client the bounce, sound
-                                // and sparks still happen.
-                                if (NetworkServer.active)
+                                // Flight runs only where the body has authority, often a
+                                // client, so the damage is sent on to the server from there.
+                                if (_body.hasEffectiveAuthority)
                                 {
-                                    _body.healthComponent.TakeDamage(crashInfo);
+                                    crashInfo.DealDamage(_body.mainHurtBox, true, false, false);
                                 }
                             }
                         }
@@ -891,7 +892,8 @@ namespace OppressorMk2.Components
 
         private void TriggerHeadstomperDiveSlam(Vector3 point, float diveSpeed)
         {
-            if (!NetworkServer.active)
+            // The blast fires where flight runs, on the authority, and lands its hits on the server.
+            if (!_body.hasEffectiveAuthority)
             {
                 return;
             }
@@ -986,7 +988,7 @@ namespace OppressorMk2.Components
                 // bounce the bike back.
                 bool isHeavy = enemyBody.isChampion || (enemyBody.characterMotor && enemyBody.characterMotor.mass >= 400f);
 
-                if (NetworkServer.active)
+                if (_body.hasEffectiveAuthority)
                 {
                     Vector3 launchForce = ((velDir * 1800f) + (Vector3.up * 450f)) * kineticSpeedMult;
 
@@ -1001,10 +1003,9 @@ namespace OppressorMk2.Components
                         procCoefficient = 0.5f,
                         damageType = DamageType.Generic
                     };
-                    hurtBox.healthComponent.TakeDamage(ramInfo);
-                    // On-hit and hit-all item effects are raised here alongside the damage.
-                    GlobalEventManager.instance.OnHitEnemy(ramInfo, hurtBox.healthComponent.gameObject);
-                    GlobalEventManager.instance.OnHitAll(ramInfo, hurtBox.healthComponent.gameObject);
+                    // The damage and the on-hit and hit-all item effects are sent on to the
+                    // server from the authority, which may be a client.
+                    ramInfo.DealDamage(hurtBox, true, true, true);
                 }
 
                 RoR2.Util.PlaySound("Play_Oppressor_ram_hit", base.gameObject);
