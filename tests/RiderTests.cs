@@ -48,6 +48,9 @@ namespace OppressorTests
                 Assert.True(renderers.Single(r => r.name == "BodyMesh").enabled);
                 Assert.Equal("matmdlCaptain", renderers.Single(r => r.name == "BodyMesh").sharedMaterial.name);
                 Assert.False(renderers.Single(r => r.name == "Tazer").enabled);
+                // Standing level, the stomach leans once by 55% of the profile's 31 degrees from its unposed rest.
+                var stomach = rider.GetComponentsInChildren<Transform>(true).Single(t => t.name == "stomach");
+                Assert.Equal(31f * 0.55f, Vector3.Angle(Vector3.up, stomach.localRotation * Vector3.up), 0.5f);
                 AssertColour(new Color(0.13f, 0.14f, 0.16f), Primary(rig));
                 Assert.Contains(rig.OwnerCharacterModel.baseRendererInfos, i => i.renderer == renderers.Single(r => r.name == "BodyMesh"));
                 Assert.Equal(3, OppressorPlugin.LastRiderSkin.Value);

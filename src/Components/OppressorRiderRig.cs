@@ -616,7 +616,10 @@ namespace OppressorMk2.Components
                 catch { tempRiderCM.enabled = false; }
             }
 
-            // Bones are looked up and rest rotations captured again from the skinned instance.
+            // The pose applied while loading is undone first, so the rest rotations captured again
+            // from the skinned instance are the unposed ones.
+            foreach (var kv in _restLocalRot)
+                if (kv.Key) kv.Key.localRotation = kv.Value;
             ClearBoneCache();
             ResolveBones(instance.transform);
             AlignPelvisToSeat(profile);
