@@ -1,6 +1,7 @@
 using System.Linq;
 using OppressorExample;
 using OppressorMk2.Components;
+using OppressorMk2.Content;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +31,15 @@ namespace OppressorTests
             Assert.True(player.GetComponent<OppressorFlightController>().IsJetMode);
             Assert.True(jet.isPlaying);
             Assert.True(jet.volume > hover.volume, $"jet {jet.volume} louder than hover {hover.volume}");
+        }
+
+        [Fact]
+        public void FlareGlareIsOpaqueInsideItsEdgeFade()
+        {
+            var glare = (Texture2D)OppressorVFX.GetFlareGlareMaterial().mainTexture;
+            var pixels = GameHost.Field<Color[]>(glare, "_pixels");
+            Assert.Equal(1f, pixels[64 * 128 + 64].a, 3);
+            Assert.Equal(0f, pixels[64 * 128 + 127].a, 3);
         }
     }
 }

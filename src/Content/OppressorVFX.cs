@@ -324,7 +324,7 @@ namespace OppressorMk2.Content
                     float vignette = Mathf.Clamp01(1f - r);
                     // This fades alpha from full at r ≤ 0.75 to 0 at r = 1, so the cross streaks
                     // never reach the square edge.
-                    float a = Mathf.Clamp01((core + halo + ax + ay) * Mathf.SmoothStep(0f, 0.25f, vignette));
+                    float a = Mathf.Clamp01((core + halo + ax + ay) * Mathf.SmoothStep(0f, 1f, vignette / 0.25f));
                     pixels[y * size + x] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(a * 255f));
                 }
             }
