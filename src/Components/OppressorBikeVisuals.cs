@@ -637,8 +637,12 @@ namespace OppressorMk2.Components
 
             float dt = Time.deltaTime;
             // Skips paused or zero-length frames, where the exponential smoothing would change
-            // nothing anyway.
-            if (dt <= 0.0001f) return;
+            // nothing anyway. The turbine loops still take the pause mute there.
+            if (dt <= 0.0001f)
+            {
+                UpdateTurbineAudio(0f, false, false, false, false, false, 0f);
+                return;
+            }
 
             if (IsLobbyDisplay)
             {

@@ -82,6 +82,7 @@ namespace OppressorMk2.UI
         private Image[] _lockEdges;
         private RectTransform _orbitalHudRoot;
         private RectTransform _orbitalSpinnerRt;
+        private float _orbitalSpinDeg;
         private Image[] _orbitalEdges;
         private TextMeshProUGUI _orbitalTimerLabel;
         private GameObject _c4BadgeRoot;
@@ -662,10 +663,10 @@ namespace OppressorMk2.UI
                     if (_orbitalSpinnerRt)
                     {
                         float rotSpeed = Mathf.Lerp(65f, 220f, stickProgress);
-                        // The angle comes from absolute unscaled time rather than accumulating, so
-                        // a change in rotSpeed as charge rises jumps the angle instead of easing
-                        // it.
-                        _orbitalSpinnerRt.localRotation = Quaternion.Euler(0f, 0f, Time.unscaledTime * rotSpeed);
+                        // The angle accumulates over unscaled frame time, so a change in rotSpeed
+                        // as charge rises changes only how fast it turns from here on.
+                        _orbitalSpinDeg = (_orbitalSpinDeg + Time.unscaledDeltaTime * rotSpeed) % 360f;
+                        _orbitalSpinnerRt.localRotation = Quaternion.Euler(0f, 0f, _orbitalSpinDeg);
                     }
 
                     Color reticleColor = beacon.IsStuck
