@@ -25,6 +25,9 @@ namespace OppressorMk2.Components
         private float _age;
         private Vector3 _velocity;
         private bool _detonated;
+        private Material _bodyMat;
+        private Material _noseMat;
+        private Material _finMat;
 
         /// <summary>
         /// Until this is called the velocity is zero, so the missile stays in place until
@@ -35,6 +38,17 @@ namespace OppressorMk2.Components
             _velocity = direction.normalized * Speed;
             transform.rotation = Quaternion.LookRotation(_velocity);
             AttachVisuals();
+        }
+
+        /// <summary>
+        /// Runtime materials are not freed with the objects that use them, so each missile takes
+        /// its own three along when it goes.
+        /// </summary>
+        private void OnDestroy()
+        {
+            if (_bodyMat) Destroy(_bodyMat);
+            if (_noseMat) Destroy(_noseMat);
+            if (_finMat) Destroy(_finMat);
         }
 
         private void AttachVisuals()
@@ -48,7 +62,7 @@ namespace OppressorMk2.Components
             MeshRenderer bodyMr = body.GetComponent<MeshRenderer>();
             if (bodyMr)
             {
-                Material m = new Material(OppressorMk2.Assets.OppressorAssetPack.HopooShader);
+                Material m = _bodyMat = new Material(OppressorMk2.Assets.OppressorAssetPack.HopooShader);
                 m.color = new Color(0.24f, 0.26f, 0.3f);
                 m.SetColor("_EmColor", new Color(1f, 0.48f, 0.14f));
                 m.SetFloat("_EmPower", 2.8f);
@@ -63,7 +77,7 @@ namespace OppressorMk2.Components
             MeshRenderer noseMr = nose.GetComponent<MeshRenderer>();
             if (noseMr)
             {
-                Material m = new Material(OppressorMk2.Assets.OppressorAssetPack.HopooShader);
+                Material m = _noseMat = new Material(OppressorMk2.Assets.OppressorAssetPack.HopooShader);
                 m.color = new Color(1f, 0.32f, 0.12f);
                 m.SetColor("_EmColor", new Color(1f, 0.4f, 0.1f));
                 m.SetFloat("_EmPower", 4.5f);
@@ -71,7 +85,7 @@ namespace OppressorMk2.Components
             }
 
             // Four fins in X pattern for visible flight direction.
-            Material finMat = new Material(OppressorMk2.Assets.OppressorAssetPack.HopooShader);
+            Material finMat = _finMat = new Material(OppressorMk2.Assets.OppressorAssetPack.HopooShader);
             finMat.color = new Color(0.75f, 0.16f, 0.16f);
             for (int i = 0; i < 4; i++)
             {

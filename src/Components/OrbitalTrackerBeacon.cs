@@ -52,6 +52,7 @@ namespace OppressorMk2.Components
         private LineRenderer[] _cardinalTicks;
         private LineRenderer[] _midCompassArcs;
         private Light _beaconLight;
+        private Material _innerMat;
         private Vector3 _lastValidPos;
 
         public bool IsStuck => _stuck;
@@ -74,6 +75,8 @@ namespace OppressorMk2.Components
         private void OnDestroy()
         {
             ActiveBeacons.Remove(this);
+            // The runtime material is not freed with the sphere that uses it.
+            if (_innerMat) Destroy(_innerMat);
         }
 
         private void BuildBeaconVisual()
@@ -87,7 +90,7 @@ namespace OppressorMk2.Components
             var mr = inner.GetComponent<MeshRenderer>();
             if (mr)
             {
-                var m = new Material(OppressorAssetPack.HopooShader);
+                var m = _innerMat = new Material(OppressorAssetPack.HopooShader);
                 m.color = new Color(0.28f, 0.92f, 1.0f);
                 m.SetColor("_EmColor", new Color(0.35f, 0.95f, 1.0f));
                 m.SetFloat("_EmPower", 9f);

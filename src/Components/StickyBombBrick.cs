@@ -22,6 +22,7 @@ namespace OppressorMk2.Components
         private Transform _stuckParent;
         private Vector3 _stuckLocalPos;
         private Quaternion _stuckLocalRot;
+        private Material[] _materials;
         private Material _ledMaterial;
         private Light _ledLight;
         private Transform _blinkOrb;
@@ -52,6 +53,11 @@ namespace OppressorMk2.Components
         private void OnDestroy()
         {
             StickyBombController.GlobalActiveBricks.Remove(this);
+            // Runtime materials are not freed with the renderers that use them.
+            if (_materials != null)
+                foreach (var mat in _materials)
+                    if (mat) Destroy(mat);
+            if (_blinkOrbMat) Destroy(_blinkOrbMat);
         }
 
         private void BuildMeshVisual()
@@ -59,7 +65,7 @@ namespace OppressorMk2.Components
             var filter = gameObject.AddComponent<MeshFilter>();
             filter.sharedMesh = Assets.OppressorAssetPack.StickyBombMesh;
             var renderer = gameObject.AddComponent<MeshRenderer>();
-            var mats = Assets.OppressorAssetPack.CreateStickyBombMaterials();
+            var mats = _materials = Assets.OppressorAssetPack.CreateStickyBombMaterials();
             renderer.sharedMaterials = mats;
             // Child offsets and scales below are in this scaled space, so the orb's local 0.065 is
             // about 0.23 world units.

@@ -58,6 +58,12 @@ namespace OppressorMk2.Content
             }
         }
 
+        /// <summary>The copied material is not freed with the ring that uses it.</summary>
+        private void OnDestroy()
+        {
+            if (_mat) Destroy(_mat);
+        }
+
         private void Update()
         {
             _age += Time.deltaTime;

@@ -791,6 +791,8 @@ namespace OppressorMk2.Content
                     dm.SetColor("_EmColor", new Color(1f, 0.38f, 0.08f));
                     dm.SetFloat("_EmPower", 4.5f);
                     mr.material = dm;
+                    // The material is not freed with the piece; it goes at the longest lifetime below.
+                    UnityEngine.Object.Destroy(dm, 7.5f);
                 }
 
                 var rb = debris.AddComponent<Rigidbody>();
@@ -894,6 +896,7 @@ namespace OppressorMk2.Content
 
                 var mf = child.AddComponent<MeshFilter>();
                 mf.sharedMesh = baked;
+                UnityEngine.Object.Destroy(baked, 18f);
                 var mr = child.AddComponent<MeshRenderer>();
 
                 // The match is case-insensitive on the renderer's name, not the mesh's. Any name
@@ -930,8 +933,11 @@ namespace OppressorMk2.Content
             rb.angularVelocity = UnityEngine.Random.onUnitSphere * 8f;
 
             AttachBurningWreckFx(root.transform);
-            // The burning effects are children of root, so they go with it after 18 s.
+            // The burning effects are children of root, so they go with it after 18 s. The baked
+            // meshes and both materials are not freed with it, so they are destroyed at that time too.
             UnityEngine.Object.Destroy(root, 18f);
+            UnityEngine.Object.Destroy(gunmetal, 18f);
+            UnityEngine.Object.Destroy(ember, 18f);
             return root;
         }
 

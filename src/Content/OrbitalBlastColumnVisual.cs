@@ -154,6 +154,14 @@ namespace OppressorMk2.Content
             }
         }
 
+        /// <summary>The runtime materials are not freed with the layers that use them.</summary>
+        private void OnDestroy()
+        {
+            if (_coreMat) Destroy(_coreMat);
+            if (_midMat) Destroy(_midMat);
+            if (_outerMat) Destroy(_outerMat);
+        }
+
         private void Update()
         {
             _age += Time.deltaTime;

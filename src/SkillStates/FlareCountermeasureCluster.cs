@@ -43,6 +43,7 @@ namespace OppressorMk2.SkillStates
 
         private float _age;
         private float _sweepTimer;
+        private Material _coreMat;
 
         /// <summary>
         /// Builds eight flares in two mirrored groups of four, then runs the first sweep
@@ -57,7 +58,7 @@ namespace OppressorMk2.SkillStates
             flatForward.Normalize();
             Vector3 right = Vector3.Cross(Vector3.up, flatForward).normalized;
 
-            Material coreMat = new Material(OppressorAssetPack.ParticleUnlitShader)
+            Material coreMat = _coreMat = new Material(OppressorAssetPack.ParticleUnlitShader)
             {
                 name = "matOppressorFlareCore",
                 color = new Color(1f, 0.99f, 0.88f, 1f)
@@ -251,6 +252,12 @@ namespace OppressorMk2.SkillStates
 
             DeleteEnemyProjectiles();
             DivertNearbyEnemyAI();
+        }
+
+        /// <summary>The shared core material is not freed with the cores that use it.</summary>
+        private void OnDestroy()
+        {
+            if (_coreMat) Destroy(_coreMat);
         }
 
         private void Update()
