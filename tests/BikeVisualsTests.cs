@@ -38,6 +38,7 @@ namespace OppressorTests
         {
             var glare = (Texture2D)OppressorVFX.GetFlareGlareMaterial().mainTexture;
             var pixels = GameHost.Field<Color[]>(glare, "_pixels");
+            // The centre of the 128-pixel texture is fully opaque; the middle of its right edge (r = 1) is clear.
             Assert.Equal(1f, pixels[64 * 128 + 64].a, 3);
             Assert.Equal(0f, pixels[64 * 128 + 127].a, 3);
         }
