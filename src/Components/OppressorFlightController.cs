@@ -58,8 +58,8 @@ namespace OppressorMk2.Components
         private CharacterDirection _dir;
         private InputBankTest _input;
 
-        public float CurrentFuel { get; private set; } = 200f;
-        public float MaxFuel { get; private set; } = 200f;
+        public float CurrentFuel { get; private set; } = BaseMaxFuel;
+        public float MaxFuel { get; private set; } = BaseMaxFuel;
         public float FuelMult { get; private set; } = 1f;
         public float SpeedCompressionMult { get; private set; } = 1f;
         public float AuthorityMult { get; private set; } = 1f;
@@ -321,9 +321,8 @@ namespace OppressorMk2.Components
             int featherCount = _body.inventory ? _body.inventory.GetItemCountEffective(RoR2.RoR2Content.Items.Feather) : 0;
 
             SpeedCompressionMult = 1f + (0.18f * stackNorm);
-            // Each feather adds 20% max fuel. The factor reuses StallUnlockFraction, so changing
-            // that constant changes this too.
-            float rawFuelMult = (1f + (0.82f * stackNorm)) * (1f + (StallUnlockFraction * featherCount));
+            // Each feather adds 20% max fuel.
+            float rawFuelMult = (1f + (0.82f * stackNorm)) * (1f + (0.2f * featherCount));
             
             float oldMaxFuel = Mathf.Max(1f, MaxFuel);
             float fuelFraction = Mathf.Clamp01(CurrentFuel / oldMaxFuel);
@@ -357,11 +356,11 @@ namespace OppressorMk2.Components
 
             // A move of more than 25 units (625 squared) in one step is treated as a teleport.
             // This covers relocations that do not go through the MapZone hook.
-            if (Vector3.SqrMagnitude(base.transform.position - _prevPosition) > 625f)
+            if (Vector3.SqrMagnitude(transform.position - _prevPosition) > 625f)
             {
                 OnVoidRespawn();
             }
-            _prevPosition = base.transform.position;
+            _prevPosition = transform.position;
 
             if (_crashCooldownTimer > 0f) _crashCooldownTimer -= dt;
             if (_quailCooldownTimer > 0f) _quailCooldownTimer -= dt;
@@ -373,7 +372,7 @@ namespace OppressorMk2.Components
             // An upward jump in motor velocity of more than 10.5 in one step, ending above 14, is
             // taken as an outside launch. The bike adopts that velocity and then spends 0.55 s
             // without ground snap, hover damping or jet fuel burn.
-            if (_motor.velocity.y - _prevVelocity.y > BaseHoverSpeed && _motor.velocity.y > 14f)
+            if (_motor.velocity.y - _prevVelocity.y > 10.5f && _motor.velocity.y > 14f)
             {
                 _externalImpulseGraceTimer = 0.55f;
                 _flightVelocity = _motor.velocity;
@@ -387,7 +386,7 @@ namespace OppressorMk2.Components
             // ungrounding the bike.
             float manualRayLength = IsGroundedOrGraced ? 1.15f : 0.65f;
 
-            if (Physics.Raycast(base.transform.position + Vector3.up * 0.35f, Vector3.down, out RaycastHit rayHit, manualRayLength, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(transform.position + Vector3.up * 0.35f, Vector3.down, out RaycastHit rayHit, manualRayLength, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 // Surfaces steeper than 52° are not treated as ground.
                 if (Vector3.Angle(rayHit.normal, Vector3.up) <= 52f)
@@ -413,7 +412,7 @@ namespace OppressorMk2.Components
                 _groundGraceTimer -= dt;
                 // The grace period ends early when nothing is within 1.55 below, so driving off a
                 // ledge drops at once.
-                if (!Physics.Raycast(base.transform.position + Vector3.up * 0.35f, Vector3.down, 1.55f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(transform.position + Vector3.up * 0.35f, Vector3.down, 1.55f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     _groundGraceTimer = 0f;
                 }
@@ -430,23 +429,23 @@ namespace OppressorMk2.Components
             if (IsJetMode && !_wasJetMode)
             {
                 _airbrakeTimer = 0f;
-                RoR2.Util.PlaySound("Play_Oppressor_afterburner_ignite", base.gameObject);
+                RoR2.Util.PlaySound("Play_Oppressor_afterburner_ignite", gameObject);
             }
             else if (!IsJetMode && _wasJetMode && _flightVelocity.magnitude > BaseHoverSpeed * 0.9f)
             {
                 _airbrakeTimer = 1.55f;
-                RoR2.Util.PlaySound("Play_Oppressor_airbrake_spool", base.gameObject);
+                RoR2.Util.PlaySound("Play_Oppressor_airbrake_spool", gameObject);
             }
             _wasJetMode = IsJetMode;
 
             Vector3 stickInput = _input.moveVector;
             // bikeForward keeps the vertical aim for jet climbing. flatForward is its horizontal
             // heading, with two fallbacks when aiming straight up or down.
-            Vector3 bikeForward = _input.aimDirection.sqrMagnitude > 0.001f ? _input.aimDirection.normalized : (_dir ? _dir.forward : base.transform.forward);
+            Vector3 bikeForward = _input.aimDirection.sqrMagnitude > 0.001f ? _input.aimDirection.normalized : (_dir ? _dir.forward : transform.forward);
             Vector3 flatForward = new Vector3(bikeForward.x, 0f, bikeForward.z);
             if (flatForward.sqrMagnitude < 0.001f)
             {
-                flatForward = (_dir && _dir.forward.sqrMagnitude > 0.01f ? _dir.forward : base.transform.forward);
+                flatForward = (_dir && _dir.forward.sqrMagnitude > 0.01f ? _dir.forward : transform.forward);
             }
             flatForward.y = 0f;
             if (flatForward.sqrMagnitude < 0.001f)
@@ -459,14 +458,14 @@ namespace OppressorMk2.Components
             float stickForward = Vector3.Dot(stickInput, flatForward);
             float stickRight = Vector3.Dot(stickInput, bikeRight);
 
-            bool aKeyDown = _input.jump.down;
+            bool jumpDown = _input.jump.down;
             // Edge detection relies on _jumpWasDown being updated once per step, here.
-            bool aKeyJustPressed = aKeyDown && !_jumpWasDown;
-            _jumpWasDown = aKeyDown;
+            bool jumpJustPressed = jumpDown && !_jumpWasDown;
+            _jumpWasDown = jumpDown;
 
             ForwardInput = Mathf.Clamp(stickForward, -1f, 1f);
             StrafeInput = Mathf.Clamp(stickRight, -1f, 1f);
-            IsClimbing = aKeyDown && !IsFuelStalled && CurrentFuel > 0.5f;
+            IsClimbing = jumpDown && !IsFuelStalled && CurrentFuel > 0.5f;
             IsMovingInput = stickInput.sqrMagnitude > 0.04f || IsClimbing;
 
             // Clamped to ±0.95 so the pitch stays within about ±71.8°.
@@ -476,17 +475,17 @@ namespace OppressorMk2.Components
 
             // Jet-mode jump with JumpBoost gives a horizontal burst of 8.5 + 3.5 per stack, with a
             // 0.85 s cooldown. Two stacks add 15.5.
-            if (aKeyJustPressed && IsJetMode && jumpBoostCount > 0 && _quailCooldownTimer <= 0f)
+            if (jumpJustPressed && IsJetMode && jumpBoostCount > 0 && _quailCooldownTimer <= 0f)
             {
                 _quailCooldownTimer = 0.85f;
                 Vector3 quailDir = stickInput.sqrMagnitude > 0.05f ? stickInput.normalized : flatForward;
                 float quailBurstSpeed = 8.5f + (3.5f * jumpBoostCount);
                 _flightVelocity += quailDir * quailBurstSpeed;
-                RoR2.Util.PlaySound("Play_Oppressor_afterburner_ignite", base.gameObject);
+                RoR2.Util.PlaySound("Play_Oppressor_afterburner_ignite", gameObject);
             }
 
             bool featherBoostActive = false;
-            if (aKeyJustPressed && !IsGroundedOrGraced && !IsFuelStalled && _featherBoostsRemaining > 0)
+            if (jumpJustPressed && !IsGroundedOrGraced && !IsFuelStalled && _featherBoostsRemaining > 0)
             {
                 _featherBoostsRemaining--;
                 // Feather boost raises vertical speed by 7 but to at least 13.5. The step that
@@ -494,7 +493,7 @@ namespace OppressorMk2.Components
                 _flightVelocity.y = Mathf.Max(_flightVelocity.y + 7f, 13.5f);
                 _externalImpulseGraceTimer = 0.25f;
                 featherBoostActive = true;
-                RoR2.Util.PlaySound("Play_Oppressor_afterburner_ignite", base.gameObject);
+                RoR2.Util.PlaySound("Play_Oppressor_afterburner_ignite", gameObject);
             }
 
             // Read before the stall is cleared below, so the step that clears a stall still cannot
@@ -509,7 +508,7 @@ namespace OppressorMk2.Components
             bool autoLaunchActive = false;
             if (IsGroundedOrGraced && canBurnFuel)
             {
-                if (aKeyDown)
+                if (jumpDown)
                 {
                     autoLaunchActive = true;
                 }
@@ -577,9 +576,9 @@ namespace OppressorMk2.Components
                 {
                     bool hasInput = stickInput.sqrMagnitude > 0.01f;
                     var hVel = new Vector3(_flightVelocity.x, 0f, _flightVelocity.z);
-                    bool ifBrakingOrReversing = hasInput && hVel.sqrMagnitude > 1f && Vector3.Dot(hVel.normalized, targetMoveVelocity.normalized) < -0.15f;
+                    bool isBrakingOrReversing = hasInput && hVel.sqrMagnitude > 1f && Vector3.Dot(hVel.normalized, targetMoveVelocity.normalized) < -0.15f;
 
-                    float dragStrength = hasInput ? (ifBrakingOrReversing ? 10.5f : 7.6f) * Mathf.Clamp(AuthorityMult, 1f, 1.8f) : 2.75f;
+                    float dragStrength = hasInput ? (isBrakingOrReversing ? 10.5f : 7.6f) * Mathf.Clamp(AuthorityMult, 1f, 1.8f) : 2.75f;
                     
                     hVel = Vector3.Lerp(hVel, targetMoveVelocity, 1f - Mathf.Exp(-dragStrength * dt));
                     // Without input, a leftover drift under 0.16 is zeroed so the bike stops
@@ -603,8 +602,8 @@ namespace OppressorMk2.Components
 
                 bool hasInput = stickInput.sqrMagnitude > 0.01f;
                 var hVel = new Vector3(_flightVelocity.x, 0f, _flightVelocity.z);
-                bool ifBrakingOrReversing = hasInput && hVel.sqrMagnitude > 1f && Vector3.Dot(hVel.normalized, targetMoveVelocity.normalized) < -0.15f;
-                float dragStrength = _airbrakeTimer > 0f ? 1.65f : (hasInput ? (ifBrakingOrReversing ? 8.2f : 6.2f) * Mathf.Clamp(AuthorityMult, 1f, 1.8f) : 1.65f);
+                bool isBrakingOrReversing = hasInput && hVel.sqrMagnitude > 1f && Vector3.Dot(hVel.normalized, targetMoveVelocity.normalized) < -0.15f;
+                float dragStrength = _airbrakeTimer > 0f ? 1.65f : (hasInput ? (isBrakingOrReversing ? 8.2f : 6.2f) * Mathf.Clamp(AuthorityMult, 1f, 1.8f) : 1.65f);
                 hVel = Vector3.Lerp(hVel, targetMoveVelocity, 1f - Mathf.Exp(-dragStrength * dt));
                 _flightVelocity.x = hVel.x;
                 _flightVelocity.z = hVel.z;
@@ -619,7 +618,7 @@ namespace OppressorMk2.Components
                 {
                     _flightVelocity.y = Mathf.Lerp(_flightVelocity.y, -6.5f, 1f - Mathf.Exp(-6f * dt));
                 }
-                else if (aKeyDown && CurrentFuel > 0f)
+                else if (jumpDown && CurrentFuel > 0f)
                 {
                     // Climb target is 8.5, scaled by speed stacking capped at x1.4, so it never
                     // exceeds 11.9.
@@ -703,7 +702,7 @@ namespace OppressorMk2.Components
                         // Holding back in the air drops the forward target entirely. The bike then
                         // climbs at 7.5 with jump or sinks at -2.2.
                         jetTarget = bikeRight * (stickRight * effectiveHoverSpeed * 0.65f);
-                        jetTarget.y = aKeyDown ? 7.5f : -2.2f;
+                        jetTarget.y = jumpDown ? 7.5f : -2.2f;
                         _flightVelocity = Vector3.Lerp(_flightVelocity, jetTarget, 1f - Mathf.Exp(-4.8f * AuthorityMult * dt));
                     }
                     else
@@ -713,7 +712,7 @@ namespace OppressorMk2.Components
                         // dives.
                         jetTarget = (bikeForward * thrustForwardSpeed) + (bikeRight * (stickRight * effectiveJetSpeed * 0.58f));
 
-                        if (aKeyDown)
+                        if (jumpDown)
                         {
                             jetTarget.y = Mathf.Max(jetTarget.y, (9.5f * Mathf.Clamp(SpeedCompressionMult, 1f, 1.35f)));
                         }
@@ -732,7 +731,7 @@ namespace OppressorMk2.Components
                         // Level jet flight burns 12.5 per second. Climbing at 10 or more adds
                         // 10.5, and holding jump adds 6.5, for up to 29.5 per second. Level flight
                         // lasts 16 s on 200 fuel.
-                        float baseBurn = 12.5f + (climbRatio * BaseHoverSpeed) + (aKeyDown ? 6.5f : 0f);
+                        float baseBurn = 12.5f + (climbRatio * 10.5f) + (jumpDown ? 6.5f : 0f);
                         ConsumeFuel(baseBurn * dt);
                     }
                 }
@@ -800,7 +799,7 @@ namespace OppressorMk2.Components
                 if (_stallSputterCooldown <= 0f)
                 {
                     _stallSputterCooldown = 1.6f;
-                    RoR2.Util.PlaySound("Play_Oppressor_stall_sputter", base.gameObject);
+                    RoR2.Util.PlaySound("Play_Oppressor_stall_sputter", gameObject);
                 }
             }
         }
@@ -820,7 +819,7 @@ namespace OppressorMk2.Components
             {
                 // This is the component of the previous velocity going into the surface, in speed
                 // units.
-                float impactAngle = Vector3.Dot(_prevVelocity, -hit.normal);
+                float intoSurfaceSpeed = Vector3.Dot(_prevVelocity, -hit.normal);
                 float normalAngle = Vector3.Angle(hit.normal, Vector3.up);
 
                 // With FallBoots, a dive faster than 12 onto a surface under 45° slams instead of
@@ -834,9 +833,9 @@ namespace OppressorMk2.Components
 
                 // The outer test passes steep walls at any into-speed. Even then, a crash needs
                 // jet mode, no dodge immunity, no cooldown and at least 15.5 into the surface.
-                if (normalAngle >= 44f || impactAngle >= 19f)
+                if (normalAngle >= 44f || intoSurfaceSpeed >= 19f)
                 {
-                    if (IsJetMode && _dodgeCrashImmunityTimer <= 0f && impactAngle >= 15.5f && _crashCooldownTimer <= 0f)
+                    if (IsJetMode && _dodgeCrashImmunityTimer <= 0f && intoSurfaceSpeed >= 15.5f && _crashCooldownTimer <= 0f)
                     {
                         _crashCooldownTimer = 0.8f;
 
@@ -849,7 +848,7 @@ namespace OppressorMk2.Components
                             _motor.velocity = _flightVelocity;
                         }
 
-                        RoR2.Util.PlaySound(impactAngle > 20f ? "Play_Oppressor_crash_metal" : "Play_Oppressor_crash_scrape", base.gameObject);
+                        RoR2.Util.PlaySound(intoSurfaceSpeed > 20f ? "Play_Oppressor_crash_metal" : "Play_Oppressor_crash_scrape", gameObject);
 
                         OppressorMk2.Content.OppressorVFX.SpawnCrashSparks(hit.point, hit.normal);
 
@@ -857,7 +856,7 @@ namespace OppressorMk2.Components
                         {
                             // Into-speeds from 15.5 to 29.5 map to 10% to 35% of full health. At
                             // 22.5 the fraction is 0.5, which gives 22.5%.
-                            float damageFraction = Mathf.Clamp01((impactAngle - 15.5f) / 14f);
+                            float damageFraction = Mathf.Clamp01((intoSurfaceSpeed - 15.5f) / 14f);
                             float desiredDamage = _body.healthComponent.fullCombinedHealth * Mathf.Lerp(0.10f, 0.35f, damageFraction);
                             // Damage is capped at current health minus 1 and flagged NonLethal, so
                             // the crash itself leaves the rider alive.
@@ -874,7 +873,7 @@ namespace OppressorMk2.Components
                                     damageType = DamageType.NonLethal | DamageType.BypassArmor,
                                     damageColorIndex = DamageColorIndex.Default,
                                     attacker = null,
-                                    inflictor = base.gameObject,
+                                    inflictor = gameObject,
                                     procCoefficient = 0f
                                 };
                                 // Flight runs only where the body has authority, often a
@@ -905,8 +904,8 @@ namespace OppressorMk2.Components
 
             var blast = new BlastAttack
             {
-                attacker = base.gameObject,
-                inflictor = base.gameObject,
+                attacker = gameObject,
+                inflictor = gameObject,
                 teamIndex = _body.teamComponent.teamIndex,
                 position = point,
                 radius = scalingRadius,
@@ -920,7 +919,7 @@ namespace OppressorMk2.Components
             blast.Fire();
 
             OppressorMk2.Content.OppressorVFX.SpawnCrashSparks(point, Vector3.up);
-            RoR2.Util.PlaySound("Play_Oppressor_c4_explode", base.gameObject);
+            RoR2.Util.PlaySound("Play_Oppressor_c4_explode", gameObject);
         }
 
         /// <summary>
@@ -994,8 +993,8 @@ namespace OppressorMk2.Components
 
                     var ramInfo = new DamageInfo
                     {
-                        attacker = base.gameObject,
-                        inflictor = base.gameObject,
+                        attacker = gameObject,
+                        inflictor = gameObject,
                         damage = _body.damage * 1.5f * kineticSpeedMult,
                         crit = _body.RollCrit(),
                         position = hurtBox.transform.position,
@@ -1008,7 +1007,7 @@ namespace OppressorMk2.Components
                     ramInfo.DealDamage(hurtBox, true, true, true);
                 }
 
-                RoR2.Util.PlaySound("Play_Oppressor_ram_hit", base.gameObject);
+                RoR2.Util.PlaySound("Play_Oppressor_ram_hit", gameObject);
                 OppressorMk2.Content.OppressorVFX.SpawnCrashSparks(hurtBox.transform.position, -velDir);
 
                 // Only the first heavy target per step sets the bounce. Later hits would otherwise
