@@ -920,9 +920,8 @@ namespace OppressorMk2.Components
                 bool includeBurst;
                 if (isLateralDodge)
                 {
-                    bool moveRight = isMovingRight;
                     // Fire from the nacelles on the side opposite the dodge direction
-                    includeBurst = moveRight ? !isRightSide : isRightSide;
+                    includeBurst = isMovingRight ? !isRightSide : isRightSide;
                 }
                 else
                 {
@@ -965,7 +964,7 @@ namespace OppressorMk2.Components
             // -- Main chassis jet (long round plume + afterburner grade) --
             bool activeJet = isJet && !isLobby;
             // Hover nacelle flames run outside jet mode, in the lobby, and during dodges
-            bool enableJetFlames = (!isJet) || isLobby || isDodging;
+            bool enableHoverFlames = (!isJet) || isLobby || isDodging;
             Color mainJetOuter = Color.Lerp(IdleOrangeOuter, JetPurpleOuter, _smoothJetThrottle);
             Color mainJetCore = Color.Lerp(IdleOrangeCore, JetPurpleCore, _smoothJetThrottle);
 
@@ -1121,7 +1120,7 @@ namespace OppressorMk2.Components
                         var em = ps.emission;
                         // Maps plume power 0.6..1.7 onto 36..105 particles/s; idle hover at 0.72
                         // gives about 43.5. Stalled nacelles drop to 8.
-                        em.rateOverTime = enableJetFlames ? (isStalled ? 8f : Mathf.Lerp(36f, 105f, Mathf.Clamp01((plumePower - 0.6f) / 1.1f))) : 0f;
+                        em.rateOverTime = enableHoverFlames ? (isStalled ? 8f : Mathf.Lerp(36f, 105f, Mathf.Clamp01((plumePower - 0.6f) / 1.1f))) : 0f;
                         var main = ps.main;
                         main.startSpeed = new ParticleSystem.MinMaxCurve(3.4f * plumePower, 5.8f * plumePower);
                         main.startSize = new ParticleSystem.MinMaxCurve(0.06f * Mathf.Clamp(plumePower, 0.8f, 1.3f), 0.11f * Mathf.Clamp(plumePower, 0.8f, 1.35f));
@@ -1130,7 +1129,7 @@ namespace OppressorMk2.Components
 
                     if (_hoverCones != null && i < _hoverCones.Length && _hoverCones[i])
                     {
-                        bool coneOn = enableJetFlames && !isStalled;
+                        bool coneOn = enableHoverFlames && !isStalled;
                         if (_hoverCones[i].gameObject.activeSelf != coneOn) _hoverCones[i].gameObject.SetActive(coneOn);
                         if (coneOn)
                         {
@@ -1164,13 +1163,13 @@ namespace OppressorMk2.Components
                 _hoverUnderLight.color = nozzleOuter;
                 // Brightness runs from 1.6 to 4 with climb and movement. It is 0.35 when stalled
                 // and off whenever the hover flames are off.
-                _hoverUnderLight.intensity = enableJetFlames ? (isStalled ? 0.35f : Mathf.Lerp(1.6f, 4f, Mathf.Clamp01(climbBlend + _smoothHoverMove * 0.3f))) : 0f;
+                _hoverUnderLight.intensity = enableHoverFlames ? (isStalled ? 0.35f : Mathf.Lerp(1.6f, 4f, Mathf.Clamp01(climbBlend + _smoothHoverMove * 0.3f))) : 0f;
             }
 
             // -- Rider bike part visual updates (Bike parts only) --
             if (!isLobby && RiderRig && RiderRig.BikePartRenderers != null && RiderRig.BikePartTags != null)
             {
-                Color p_col = isJet ? mainJetOuter : nozzleOuter;
+                Color thrusterGlow = isJet ? mainJetOuter : nozzleOuter;
                 for (int i = 0; i < RiderRig.BikePartTags.Length; i++)
                 {
                     // Only the first part tagged emissive_thruster is driven. The colour goes into
@@ -1180,7 +1179,7 @@ namespace OppressorMk2.Components
                         var mat = RiderRig.BikePartRenderers[i].sharedMaterial;
                         if (mat)
                         {
-                            mat.SetColor("_EmColor", p_col);
+                            mat.SetColor("_EmColor", thrusterGlow);
                             mat.SetFloat("_EmPower", isJet ? Mathf.Lerp(2.4f, 4.8f, _smoothJetThrottle) : Mathf.Lerp(2.0f, 4.4f, climbBlend));
                         }
                         break;

@@ -1193,8 +1193,8 @@ namespace OppressorMk2.Components
                 // that has no SkinnedMeshRenderer beneath it.
                 while (cur && cur != riderRoot)
                 {
-                    var cm = cur.GetComponentInChildren<SkinnedMeshRenderer>(true);
-                    if (!cm)
+                    var meshBelow = cur.GetComponentInChildren<SkinnedMeshRenderer>(true);
+                    if (!meshBelow)
                     {
                         strayRoot = cur;
                     }

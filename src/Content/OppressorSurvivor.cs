@@ -360,10 +360,10 @@ namespace OppressorMk2.Content
             body.bodyFlags = CharacterBody.BodyFlags.IgnoreFallDamage;
             body.preferredPodPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/SurvivorPod/SurvivorPod.prefab").WaitForCompletion();
 
-            var commandoCrosshairPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Toolbot/SMGCrosshair.prefab").WaitForCompletion();
-            if (commandoCrosshairPrefab)
+            var smgCrosshairPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Toolbot/SMGCrosshair.prefab").WaitForCompletion();
+            if (smgCrosshairPrefab)
             {
-                var customCrosshair = PrefabAPI.InstantiateClone(commandoCrosshairPrefab, "OppressorCrosshair", false);
+                var customCrosshair = PrefabAPI.InstantiateClone(smgCrosshairPrefab, "OppressorCrosshair", false);
                 var crosshairCtrl = customCrosshair.GetComponent<CrosshairController>();
                 // Halves the X and Y scale of each spread sprite on the clone only and leaves Z as
                 // it was. If the prefab fails to load, the crosshair cloned from Commando stays in
@@ -475,10 +475,10 @@ namespace OppressorMk2.Content
 
             // A separate machine lets missiles run without waiting on the Weapon machine used by
             // the primary and specials. The missile skill names it in activationStateMachineName.
-            var missilePodCont = BodyPrefab.AddComponent<EntityStateMachine>();
-            missilePodCont.customName = "MissilePod";
-            missilePodCont.initialStateType = new SerializableEntityStateType(typeof(EntityStates.Idle));
-            missilePodCont.mainStateType = new SerializableEntityStateType(typeof(EntityStates.Idle));
+            var missilePodMachine = BodyPrefab.AddComponent<EntityStateMachine>();
+            missilePodMachine.customName = "MissilePod";
+            missilePodMachine.initialStateType = new SerializableEntityStateType(typeof(EntityStates.Idle));
+            missilePodMachine.mainStateType = new SerializableEntityStateType(typeof(EntityStates.Idle));
 
             // Collected after MissilePod is added, so both the network list and the death idle
             // list include it.
@@ -724,7 +724,7 @@ namespace OppressorMk2.Content
             GameObject displayRoot = DisplayPrefab.transform.Find("ModelBase/mdlOppressor").gameObject;
             ModelSkinController displayController = displayRoot.GetComponent<ModelSkinController>() ?? displayRoot.AddComponent<ModelSkinController>();
 
-            List<SkinDef> combinedSkins = new List<SkinDef>();
+            List<SkinDef> bodySkins = new List<SkinDef>();
             List<SkinDef> displaySkins = new List<SkinDef>();
 
             // Body and display skins are built in the same loop, so skin index i means the same
@@ -739,13 +739,13 @@ namespace OppressorMk2.Content
                 Sprite baseIcon = R2API.Skins.CreateSkinIcon(profile.AccentColor, profile.SecondaryAccent, Color.Lerp(profile.AccentColor, Color.white, 0.35f), new Color(0.1f, 0.12f, 0.16f));
 
                 SkinDef skinDef = CreateRiderSkinDef(bodyRoot, "OppressorRiderSkin_" + profile.Id, nameToken, baseIcon);
-                combinedSkins.Add(skinDef);
+                bodySkins.Add(skinDef);
 
                 SkinDef displaySkinDef = CreateRiderSkinDef(displayRoot, "OppressorDisplayRiderSkin_" + profile.Id, nameToken, baseIcon);
                 displaySkins.Add(displaySkinDef);
             }
 
-            controller.skins = combinedSkins.ToArray();
+            controller.skins = bodySkins.ToArray();
             displayController.skins = displaySkins.ToArray();
         }
 
