@@ -74,9 +74,7 @@ namespace OppressorMk2.Content
                 {
                     // The vanilla material is copied before tinting, so the shared game asset
                     // keeps its own color.
-                    var m = new Material(decal);
-                    m.name = "matOppressorOrbitalScorch";
-                    _craterDecalMat = m;
+                    _craterDecalMat = new Material(decal) { name = "matOppressorOrbitalScorch" };
                     _craterDecalMat.SetColor("_Color", new Color(0.14f, 0.22f, 0.28f, 0.92f));
                 }
             }
@@ -147,13 +145,12 @@ namespace OppressorMk2.Content
             // because makeNoLongerReadable is false.
             tex.Apply(true, false);
 
-            var mat = new Material(OppressorAssetPack.ParticleUnlitShader)
+            _jetSmokeRibbonMat = new Material(OppressorAssetPack.ParticleUnlitShader)
             {
                 name = "matOppressorJetSmokeRibbon",
                 mainTexture = tex,
                 hideFlags = HideFlags.DontUnloadUnusedAsset
             };
-            _jetSmokeRibbonMat = mat;
             _jetSmokeRibbonMat.SetColor("_Color", Color.white);
             _jetSmokeRibbonMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
             _jetSmokeRibbonMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
@@ -203,13 +200,12 @@ namespace OppressorMk2.Content
             tex.SetPixels32(pixels);
             tex.Apply(true, false);
 
-            var mat = new Material(OppressorAssetPack.ParticleUnlitShader)
+            _aeroStreakMat = new Material(OppressorAssetPack.ParticleUnlitShader)
             {
                 name = "matOppressorAeroStreak",
                 mainTexture = tex,
                 hideFlags = HideFlags.DontUnloadUnusedAsset
             };
-            _aeroStreakMat = mat;
             _aeroStreakMat.SetColor("_Color", Color.white);
             _aeroStreakMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
             // DstBlend One makes this additive. Alpha scales brightness, so overlapping streaks
@@ -281,13 +277,12 @@ namespace OppressorMk2.Content
             tex.SetPixels32(pixels);
             tex.Apply(true, false);
 
-            var mat = new Material(OppressorAssetPack.ParticleUnlitShader)
+            _dustCloudMat = new Material(OppressorAssetPack.ParticleUnlitShader)
             {
                 name = "matOppressorDustCloud",
                 mainTexture = tex,
                 hideFlags = HideFlags.DontUnloadUnusedAsset
             };
-            _dustCloudMat = mat;
             _dustCloudMat.SetColor("_Color", Color.white);
             _dustCloudMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
             _dustCloudMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
@@ -332,13 +327,12 @@ namespace OppressorMk2.Content
             tex.SetPixels32(pixels);
             tex.Apply(true, false);
 
-            var mat = new Material(OppressorAssetPack.ParticleUnlitShader)
+            _flareGlareMat = new Material(OppressorAssetPack.ParticleUnlitShader)
             {
                 name = "matOppressorFlareGlare",
                 mainTexture = tex,
                 hideFlags = HideFlags.DontUnloadUnusedAsset
             };
-            _flareGlareMat = mat;
             _flareGlareMat.SetColor("_Color", Color.white);
             _flareGlareMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
             _flareGlareMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
@@ -379,13 +373,12 @@ namespace OppressorMk2.Content
             tex.SetPixels32(pixels);
             tex.Apply(true, false);
 
-            var mat = new Material(OppressorAssetPack.ParticleUnlitShader)
+            _flareSparkMat = new Material(OppressorAssetPack.ParticleUnlitShader)
             {
                 name = "matOppressorFlareSpark",
                 mainTexture = tex,
                 hideFlags = HideFlags.DontUnloadUnusedAsset
             };
-            _flareSparkMat = mat;
             _flareSparkMat.SetColor("_Color", Color.white);
             _flareSparkMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
             _flareSparkMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
@@ -540,7 +533,7 @@ namespace OppressorMk2.Content
             main.startSize = new ParticleSystem.MinMaxCurve(0.75f * intensity, 1.55f * intensity);
             main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
             main.startColor = new ParticleSystem.MinMaxGradient(
-                new Color(dustTint.r, dustTint.g, dustTint.b, dustTint.a),
+                dustTint,
                 new Color(dustTint.r * 0.86f, dustTint.g * 0.84f, dustTint.b * 0.8f, dustTint.a * 0.85f));
             main.gravityModifier = -0.06f;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
@@ -614,7 +607,7 @@ namespace OppressorMk2.Content
             // lies within about 6.9 of the origin, or 6.4 below pos. Example: a hit at distance 3
             // gives clearance 0.6, alpha scale 0.45 + 0.55 * 0.6 = 0.78, and round(20 * 0.8) = 16
             // particles at intensity 1.
-            float clearance = Mathf.Clamp01(1f - hit.distance / 7.5f);
+            float clearance = Mathf.Clamp01(1f - hit.distance / rayDist);
             if (clearance <= 0.08f) return;
 
             var washGo = new GameObject("GroundWashDustRing");

@@ -171,10 +171,10 @@ namespace OppressorMk2.UI
             GameObject tickGo = new GameObject("StallTick20", typeof(RectTransform), typeof(Image));
             tickGo.transform.SetParent(trackGo.transform, false);
             RectTransform tickRt = tickGo.GetComponent<RectTransform>();
-            // Sits at the same 0.2 fraction that LateUpdate uses as the low-fuel threshold. Equal
+            // Sits at the same fraction that LateUpdate uses as the low-fuel threshold. Equal
             // x anchors plus a 2.5 width make a 2.5px line the full track height.
-            tickRt.anchorMin = new Vector2(0.2f, 0f);
-            tickRt.anchorMax = new Vector2(0.2f, 1f);
+            tickRt.anchorMin = new Vector2(OppressorFlightController.StallUnlockFraction, 0f);
+            tickRt.anchorMax = new Vector2(OppressorFlightController.StallUnlockFraction, 1f);
             tickRt.sizeDelta = new Vector2(2.5f, 0f);
             _stallTick = tickGo.GetComponent<Image>();
             _stallTick.color = new Color(0.05f, 0.04f, 0.02f, 0.65f);
@@ -354,16 +354,15 @@ namespace OppressorMk2.UI
             for (int y = 0; y < size; y++)
             {
                 float dy = y + 0.5f;
-                // ChevronStartInset (10) doubles as the glow's border: pixels within 10..22 are
-                // solid, and alpha falls to zero over the 10px outside that. Changing the chevron
-                // inset also reshapes this sprite.
-                float outsideY = Mathf.Max(0f, Mathf.Max(ChevronStartInset - dy, dy - (size - ChevronStartInset)));
+                // Pixels within 10..22 are solid, and alpha falls to zero over the 10px outside
+                // that.
+                float outsideY = Mathf.Max(0f, Mathf.Max(10f - dy, dy - (size - 10f)));
                 for (int x = 0; x < size; x++)
                 {
                     float dx = x + 0.5f;
-                    float outsideX = Mathf.Max(0f, Mathf.Max(ChevronStartInset - dx, dx - (size - ChevronStartInset)));
+                    float outsideX = Mathf.Max(0f, Mathf.Max(10f - dx, dx - (size - 10f)));
                     float distanceFromSolid = Mathf.Sqrt((outsideX * outsideX) + (outsideY * outsideY));
-                    float falloff = Mathf.Clamp01(1f - (distanceFromSolid / ChevronStartInset));
+                    float falloff = Mathf.Clamp01(1f - (distanceFromSolid / 10f));
                     // Smoothstep scaled by the falloff again gives a dim outer edge and a brighter core.
                     float alpha = falloff * falloff * (3f - 2f * falloff) * falloff;
                     pixels[(y * size) + x] = new Color(1f, 1f, 1f, alpha);
@@ -377,7 +376,7 @@ namespace OppressorMk2.UI
             // The 10px border on every side keeps the falloff edges fixed while the sliced image
             // stretches the centre over the 298×42 glow rect.
             _softGlowSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect,
-                new Vector4(ChevronStartInset, ChevronStartInset, ChevronStartInset, ChevronStartInset));
+                new Vector4(10f, 10f, 10f, 10f));
             return _softGlowSprite;
         }
 
@@ -489,7 +488,7 @@ namespace OppressorMk2.UI
                 float now = Time.unscaledTime;
                 // A stall forces the red state even above 20%, and full (≥ 0.995) is only possible
                 // outside the red state.
-                bool lowFuelState = flight.IsFuelStalled || frac < 0.2f;
+                bool lowFuelState = flight.IsFuelStalled || frac < OppressorFlightController.StallUnlockFraction;
                 bool fullFuelState = !lowFuelState && frac >= 0.995f;
 
                 if (lowFuelState)
@@ -499,8 +498,7 @@ namespace OppressorMk2.UI
                     // pulse stays in 0..1. At 10.5 rad/s the cycle is about 0.6s, at 7.5 about
                     // 0.84s, and the full-tank pulse at 3 rad/s is about 2.1s.
                     float pulse = 0.5f + (0.5f * Mathf.Sin(now * pulseSpeed));
-                    Color fillCol = Color.Lerp(FuelLowRedDim, FuelLowRed, pulse);
-                    _fuelFill.color = fillCol;
+                    _fuelFill.color = Color.Lerp(FuelLowRedDim, FuelLowRed, pulse);
                     if (_fuelTrack) _fuelTrack.color = Color.Lerp(FuelLowTrackDim, FuelLowTrackHi, pulse);
 
                     if (_fuelGlow) _fuelGlow.color = new Color(FuelLowRed.r, FuelLowRed.g, FuelLowRed.b, Mathf.Lerp(0.06f, 0.45f, pulse));
@@ -566,9 +564,8 @@ namespace OppressorMk2.UI
                 // Low-fuel red owns the whole arrow palette so the burgundy stall range and the
                 // brighter red fill each get their own companion tone instead of a gold arrow
                 // poking through either color.
-                bool lowState = lowFuelState;
-                Color darkOnLightFill = lowState ? ChevronDarkRed : ChevronDarkGold;
-                Color lightOnDarkTrack = lowState ? ChevronLightRed : ChevronLightGold;
+                Color darkOnLightFill = lowFuelState ? ChevronDarkRed : ChevronDarkGold;
+                Color lightOnDarkTrack = lowFuelState ? ChevronLightRed : ChevronLightGold;
 
                 UpdateChevronGroup(_drainChevrons, _drainChevronShadows, drainActive,
                     waveSpeed: drainActive == 3 ? 12f : (drainActive == 2 ? 8.5f : 5.5f),
