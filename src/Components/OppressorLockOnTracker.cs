@@ -25,8 +25,7 @@ namespace OppressorMk2.Components
         {
             get
             {
-                SkillLocator skills = _skills;
-                return skills && skills.secondary && skills.secondary.stock > 0;
+                return _skills && _skills.secondary && _skills.secondary.stock > 0;
             }
         }
 

@@ -281,13 +281,13 @@ namespace OppressorMk2.Components
                 // Check for max flight duration failsafe (1.35s)
                 _flightAge += dt;
                 Vector3 delta = _velocity * dt;
-                float signedMove = delta.magnitude;
-                int orbitalGroundMask = (int)LayerIndex.world.mask | (int)LayerIndex.defaultLayer.mask | (int)LayerIndex.entityPrecise.mask;
+                float moveDistance = delta.magnitude;
+                int orbitalGroundMask = LayerIndex.world.mask | LayerIndex.defaultLayer.mask | LayerIndex.entityPrecise.mask;
 
                 // Casts the full distance of this step ahead of moving, so a fast beacon cannot
                 // pass through thin geometry between physics steps. Trigger colliders count as
                 // hits.
-                if (Physics.SphereCast(transform.position, 0.35f, _velocity.normalized, out RaycastHit hit, signedMove, orbitalGroundMask, QueryTriggerInteraction.Collide))
+                if (Physics.SphereCast(transform.position, 0.35f, _velocity.normalized, out RaycastHit hit, moveDistance, orbitalGroundMask, QueryTriggerInteraction.Collide))
                 {
                     HurtBox hurtBox = hit.collider.GetComponent<HurtBox>();
                     if (hurtBox != null && hurtBox.healthComponent != null)
@@ -504,7 +504,7 @@ namespace OppressorMk2.Components
                     Mathf.Min(groundY - 40f, beaconPos.y - 250f),
                     beaconPos.z);
 
-                int mask = (int)LayerIndex.entityPrecise.mask;
+                int mask = LayerIndex.entityPrecise.mask;
                 var hitColliders = Physics.OverlapCapsule(bottom, top, ColumnRadius, mask, QueryTriggerInteraction.Collide);
                 // A body with several hurtboxes in the capsule is damaged only once.
                 var seenVictims = new HashSet<HealthComponent>();

@@ -281,7 +281,7 @@ namespace OppressorMk2.Components
             RoR2.Util.PlaySound("Play_Oppressor_c4_explode", audioGo);
             Destroy(audioGo, 3.5f);
 
-            Content.OppressorVFX.SpawnC4Explosion(pos, 14.25f);
+            Content.OppressorVFX.SpawnC4Explosion(pos, StickyBombController.BrickBlastRadius);
 
             // Damage is applied only on the server and only while the owner exists. Sound and
             // effects run for every caller.
@@ -293,12 +293,12 @@ namespace OppressorMk2.Components
                     inflictor = Owner,
                     teamIndex = Team,
                     position = pos,
-                    radius = 14.25f,
+                    radius = StickyBombController.BrickBlastRadius,
                     baseDamage = Damage,
                     baseForce = 2600f,
                     bonusForce = Vector3.up * 500f,
                     crit = IsCrit,
-                    procCoefficient = 1.0f,
+                    procCoefficient = StickyBombController.BrickProcCoeff,
                     falloffModel = BlastAttack.FalloffModel.SweetSpot,
                     damageType = DamageType.Generic,
                 }.Fire();

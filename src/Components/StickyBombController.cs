@@ -154,7 +154,7 @@ namespace OppressorMk2.Components
             // Brick launches along the aim vector from the casing, inheriting player velocity + aim.
             Vector3 playerVelocity = _motor ? _motor.velocity : Vector3.zero;
             Vector3 origin = _body.corePosition + aim.direction * 0.9f + Vector3.up * 0.25f;
-            Vector3 throwVel = playerVelocity * 0.85f + aim.direction * BrickDamageCoeff + Vector3.up * 4.5f;
+            Vector3 throwVel = playerVelocity * 0.85f + aim.direction * 30f + Vector3.up * 4.5f;
 
             var go = new GameObject("OppressorStickyBomb");
             go.transform.position = origin;

@@ -61,15 +61,15 @@ namespace OppressorMk2.SkillStates
             // muzzle to the crosshair point.
             spawnPos += dir * 0.28f;
 
-            int stock = characterBody && characterBody.inventory
+            int stacks = characterBody && characterBody.inventory
                 ? characterBody.inventory.GetItemCountEffective(DLC1Content.Items.MoreMissile)
                 : 0;
             // Any stack gives three missiles; more stacks add damage, not missiles. For example, 3
             // stacks give scale 2, so each missile deals 12× damageStat.
-            int salvoCount = stock > 0 ? 3 : 1;
+            int salvoCount = stacks > 0 ? 3 : 1;
 
             // Each stack beyond the first adds +50% damage to every missile in the salvo.
-            float moreMissilePowerScale = stock > 1 ? 1f + 0.5f * (stock - 1) : 1f;
+            float moreMissilePowerScale = stacks > 1 ? 1f + 0.5f * (stacks - 1) : 1f;
             float perMissileDamage = damageStat * DamageCoefficient * moreMissilePowerScale;
             // One crit roll covers the whole salvo.
             bool sharedCrit = RollCrit();

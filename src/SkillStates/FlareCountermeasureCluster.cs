@@ -79,7 +79,7 @@ namespace OppressorMk2.SkillStates
             // yaw 84±2.5°, speed 16.8–19.0, upward bias 0.20–0.28 before renormalizing.
             float[] yawOffsets = { 24f, 44f, 64f, 84f };
             float[] lateralSpeeds = { 25.5f, 22.8f, 20.2f, 17.8f };
-            float[] rearDrop = { 0.36f, 0.31f, 0.27f, 0.23f };
+            float[] upwardBias = { 0.36f, 0.31f, 0.27f, 0.23f };
 
             for (int i = 0; i < FlareCount; i++)
             {
@@ -91,7 +91,7 @@ namespace OppressorMk2.SkillStates
                 float yaw = yawOffsets[column] + Random.Range(-2.5f, 2.5f);
 
                 Vector3 outwardDir = Quaternion.AngleAxis(sideSign * yaw, Vector3.up) * flatForward;
-                outwardDir = outwardDir.normalized + Vector3.up * (rearDrop[column] + Random.Range(-0.03f, 0.05f));
+                outwardDir = outwardDir.normalized + Vector3.up * (upwardBias[column] + Random.Range(-0.03f, 0.05f));
                 outwardDir = outwardDir.normalized;
 
                 // Each column starts 0.06 further back, so column 0 sits 0.25 ahead of origin and
@@ -154,7 +154,7 @@ namespace OppressorMk2.SkillStates
                 var spMain = sparkPs.main;
                 spMain.loop = true;
                 spMain.startLifetime = new ParticleSystem.MinMaxCurve(0.14f, 0.34f);
-                spMain.startSpeed = new ParticleSystem.MinMaxCurve(1.2f, TotalLifetime);
+                spMain.startSpeed = new ParticleSystem.MinMaxCurve(1.2f, 4.2f);
                 spMain.startSize = new ParticleSystem.MinMaxCurve(0.07f, 0.15f);
                 spMain.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.98f, 0.82f, 1f), new Color(1f, 0.64f, 0.2f, 0.95f));
                 spMain.gravityModifier = 0.35f;

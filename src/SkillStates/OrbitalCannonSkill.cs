@@ -29,7 +29,7 @@ namespace OppressorMk2.SkillStates
                 beacon.OwnerBody = characterBody;
                 beacon.Team = teamComponent.teamIndex;
                 // Damage is 120 times the damage stat; for example, a stat of 12 gives 1440.
-                beacon.Damage = damageStat * 120f;
+                beacon.Damage = damageStat * OrbitalTrackerBeacon.DamageCoefficient;
                 beacon.IsCrit = RollCrit();
                 beacon.Launch(aimRay.direction, 105f);
             }
