@@ -7,7 +7,7 @@ using Xunit;
 
 namespace OppressorTests
 {
-    /// <summary>Issue 6: the twin nose guns.</summary>
+    /// <summary>The twin nose guns.</summary>
     [Collection("game")]
     public class PrimaryTests
     {

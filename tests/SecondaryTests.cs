@@ -7,7 +7,7 @@ using Xunit;
 
 namespace OppressorTests
 {
-    /// <summary>Issue 7: lock-on and homing missiles.</summary>
+    /// <summary>Lock-on and homing missiles.</summary>
     [Collection("game")]
     public class SecondaryTests
     {
